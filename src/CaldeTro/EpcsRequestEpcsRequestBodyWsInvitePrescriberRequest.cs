@@ -1,0 +1,28 @@
+using System.Xml.Serialization;
+
+namespace CaldeTro
+{
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.8.3928.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "urn:jalrabex.com:epcsapi:v1_0")]
+    public class EpcsRequestEpcsRequestBodyWsInvitePrescriberRequest
+    {
+
+        private EpcsRequestEpcsRequestBodyWsInvitePrescriberRequestPrescriberInviteRequest[] prescriberInviteRequestListField;
+
+        [System.Xml.Serialization.XmlArrayItemAttribute("PrescriberInviteRequest", IsNullable = false)]
+        public EpcsRequestEpcsRequestBodyWsInvitePrescriberRequestPrescriberInviteRequest[] PrescriberInviteRequestList
+        {
+            get
+            {
+                return this.prescriberInviteRequestListField;
+            }
+            set
+            {
+                this.prescriberInviteRequestListField = value;
+            }
+        }
+    }
+}

@@ -1,0 +1,41 @@
+using System.Xml.Serialization;
+
+namespace CaldeTro
+{
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.8.3928.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "urn:jalrabex.com:epcsapi:v1_0")]
+    public class EpcsResponseEpcsRequestEpcsRequestHeaderAppVersion
+    {
+
+        private string appNameField;
+
+        private string applicationVersionField;
+
+        public string AppName
+        {
+            get
+            {
+                return this.appNameField;
+            }
+            set
+            {
+                this.appNameField = value;
+            }
+        }
+
+        public string ApplicationVersion
+        {
+            get
+            {
+                return this.applicationVersionField;
+            }
+            set
+            {
+                this.applicationVersionField = value;
+            }
+        }
+    }
+}
