@@ -1,0 +1,28 @@
+using System.Xml.Serialization;
+
+namespace CaldeTro
+{
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.8.3928.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "urn:jalrabex.com:epcsapi:v1_0")]
+    public class EpcsRequestEpcsRequestBodyWsGetPrescriberStatusRequest
+    {
+
+        private string[] npiListField;
+
+        [System.Xml.Serialization.XmlArrayItemAttribute("npi", IsNullable = false)]
+        public string[] NpiList
+        {
+            get
+            {
+                return this.npiListField;
+            }
+            set
+            {
+                this.npiListField = value;
+            }
+        }
+    }
+}

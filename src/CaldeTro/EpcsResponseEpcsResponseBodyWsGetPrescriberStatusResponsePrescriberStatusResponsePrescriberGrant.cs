@@ -1,0 +1,41 @@
+using System.Xml.Serialization;
+
+namespace CaldeTro
+{
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.8.3928.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "urn:jalrabex.com:epcsapi:v1_0")]
+    public class EpcsResponseEpcsResponseBodyWsGetPrescriberStatusResponsePrescriberStatusResponsePrescriberGrant
+    {
+
+        private string npiField;
+
+        private EpcsResponseEpcsResponseBodyWsGetPrescriberStatusResponsePrescriberStatusResponsePrescriberGrantSetPrescriberGrantStatusAtOrg setPrescriberGrantStatusAtOrgField;
+
+        public string Npi
+        {
+            get
+            {
+                return this.npiField;
+            }
+            set
+            {
+                this.npiField = value;
+            }
+        }
+
+        public EpcsResponseEpcsResponseBodyWsGetPrescriberStatusResponsePrescriberStatusResponsePrescriberGrantSetPrescriberGrantStatusAtOrg SetPrescriberGrantStatusAtOrg
+        {
+            get
+            {
+                return this.setPrescriberGrantStatusAtOrgField;
+            }
+            set
+            {
+                this.setPrescriberGrantStatusAtOrgField = value;
+            }
+        }
+    }
+}

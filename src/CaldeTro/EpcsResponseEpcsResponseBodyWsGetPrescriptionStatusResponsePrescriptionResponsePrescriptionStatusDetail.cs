@@ -1,0 +1,27 @@
+using System.Xml.Serialization;
+
+namespace CaldeTro
+{
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.8.3928.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "urn:jalrabex.com:epcsapi:v1_0")]
+    public class EpcsResponseEpcsResponseBodyWsGetPrescriptionStatusResponsePrescriptionResponsePrescriptionStatusDetail
+    {
+
+        private EpcsResponseEpcsResponseBodyWsGetPrescriptionStatusResponsePrescriptionResponsePrescriptionStatusDetailStatusLabel statusLabelField;
+
+        public EpcsResponseEpcsResponseBodyWsGetPrescriptionStatusResponsePrescriptionResponsePrescriptionStatusDetailStatusLabel StatusLabel
+        {
+            get
+            {
+                return this.statusLabelField;
+            }
+            set
+            {
+                this.statusLabelField = value;
+            }
+        }
+    }
+}

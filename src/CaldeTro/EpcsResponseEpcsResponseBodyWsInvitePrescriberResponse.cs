@@ -1,0 +1,28 @@
+using System.Xml.Serialization;
+
+namespace CaldeTro
+{
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.8.3928.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "urn:jalrabex.com:epcsapi:v1_0")]
+    public class EpcsResponseEpcsResponseBodyWsInvitePrescriberResponse
+    {
+
+        private EpcsResponseEpcsResponseBodyWsInvitePrescriberResponsePrescriberStatusResponse[] prescriberStatusResponseListField;
+
+        [System.Xml.Serialization.XmlArrayItemAttribute("PrescriberStatusResponse", IsNullable = false)]
+        public EpcsResponseEpcsResponseBodyWsInvitePrescriberResponsePrescriberStatusResponse[] PrescriberStatusResponseList
+        {
+            get
+            {
+                return this.prescriberStatusResponseListField;
+            }
+            set
+            {
+                this.prescriberStatusResponseListField = value;
+            }
+        }
+    }
+}
