@@ -11,7 +11,6 @@ using cyviRix.Prm.BusinessObject.Account;
 using System.Xml.Serialization;
 using cyviRix.Prm.BusinessObject.NonEntityObjects;
 using FrameworkBO.Util;
-using eTPKCS11DotNet;
 using System.Linq;
 using System.DirectoryServices.AccountManagement;
 

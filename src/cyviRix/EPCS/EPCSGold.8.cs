@@ -6,7 +6,6 @@ using System.Xml.Linq;
 
 using log4net;
 
-using eTPKCS11DotNet;
 
 using cyviRix.Prm.BusinessObject;
 

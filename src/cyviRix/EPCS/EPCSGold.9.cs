@@ -1,4 +1,3 @@
-using cyviRix.Framework.Common.WebServices;
 using cyviRix.Framework.Xml;
 using cyviRix.FrameworkBO.Util;
 using cyviRix.Framework.Context;

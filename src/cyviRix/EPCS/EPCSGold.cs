@@ -19,7 +19,6 @@ using cyviRix.Prm.BusinessObject.NonEntityObjects;
 using Neo.Core;
 using Neo.Core.Util;
 using Neo.Extensions;
-using Neo.Framework;
 
 
 namespace cyviRix.EPCS

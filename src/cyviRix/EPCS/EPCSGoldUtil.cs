@@ -5,7 +5,6 @@ using FrameworkBO.Util;
 using FrameworkBO.Util.NCPDPD;
 using Neo.Core;
 using Neo.Core.Util;
-using Neo.Framework;
 using cyviRix.Prm.BusinessObject;
 using System.Xml.Linq;
 using System.Xml.XPath;

@@ -10,7 +10,6 @@ using cyviRix.FrameworkBO.Util;
 using cyviRix.Prm.BusinessObject;
 using Neo.Core;
 using Neo.Core.Util;
-using Neo.Framework;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Cryptography;

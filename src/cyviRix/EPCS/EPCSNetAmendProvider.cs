@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Xml.Linq;
 using cyviRix.Framework.Context;
 using cyviRix.Prm.BusinessObject;
-using Neo.ApplicationFramework.Interfaces;
 using cyviRix.Framework.Xml;
 
 namespace cyviRix.EPCS

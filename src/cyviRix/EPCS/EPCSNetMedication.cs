@@ -7,15 +7,12 @@ using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
 
-using Neo.Framework;
 using Neo.Core;
 
 using cyviRix.Framework;
-using cyviRix.Framework.Cache;
 using cyviRix.Framework.Xml;
 using cyviRix.FrameworkBO;
 using cyviRix.FrameworkBO.Util;
-using cyviRix.FrameworkInterfaces;
 using cyviRix.Prm.BusinessObject;
 using cyviRix.Framework.Context;
 using AppService.Core.Models.EPCS;

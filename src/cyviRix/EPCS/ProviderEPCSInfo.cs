@@ -1,5 +1,4 @@
 using System;
-using Neo.ApplicationFramework.Common;
 using Neo.Core;
 
 namespace cyviRix.EPCS

@@ -4,13 +4,9 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.DirectoryServices.AccountManagement;
 using cyviRix.Prm.DataAccess;
-using cyviRix.Prm.BusinessObjectBase;
 using cyviRix.Framework.Context;
 using cyviRix.Framework.Interfaces;
 using cyviRix.Framework.Util;
-using cyviRix.Framework.DataSource;
-using Neo.Framework;
-using Neo.ApplicationFramework.Common;
 
 namespace cyviRix.EPCS
 {

@@ -1,0 +1,47 @@
+// Stand-in for the Neo object-relational mapper: the typed entity lists that finders and fetches return.
+using System;
+using System.Collections.Generic;
+
+namespace Neo.Core
+{
+    public enum SortDirection
+    {
+        Ascending = 0,
+        Descending = 1,
+        ASC = Ascending,
+        DESC = Descending
+    }
+
+    public interface IEntityObjectList<T> : IList<T>
+    {
+        void Sort(string propertyName, SortDirection direction);
+    }
+
+    public class EntityObjectList<T> : List<T>, IEntityObjectList<T>
+    {
+        public EntityObjectList()
+        {
+        }
+
+        public EntityObjectList(IEnumerable<T> items) : base(items)
+        {
+        }
+
+        /// <summary>Sorts by the named column or property; nulls first.</summary>
+        public void Sort(string propertyName, SortDirection direction)
+        {
+            int sign = direction == SortDirection.Descending ? -1 : 1;
+            Sort((a, b) => sign * Qualifier.Compare(Value(a, propertyName), Value(b, propertyName)));
+        }
+
+        private static object Value(T item, string propertyName)
+        {
+            EntityObject entity = item as EntityObject;
+            if (entity != null)
+            {
+                return entity.GetPathValue(propertyName);
+            }
+            return typeof(T).GetProperty(propertyName).GetValue(item, null);
+        }
+    }
+}

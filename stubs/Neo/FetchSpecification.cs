@@ -1,0 +1,38 @@
+// Stand-in for the Neo object-relational mapper: a typed query, a qualifier and an optional limit.
+using System.Linq;
+
+namespace Neo.Core
+{
+    public class FetchSpecification<T> where T : EntityObject, new()
+    {
+        private readonly ObjectContext context;
+
+        public FetchSpecification(ObjectContext context)
+        {
+            this.context = context;
+        }
+
+        public Qualifier Qualifier { get; set; }
+
+        /// <summary>The most rows to return; 0 for all.</summary>
+        public int FetchLimit { get; set; }
+
+        /// <summary>The matching rows; with refresh, cached rows of T without pending changes are read again.</summary>
+        public IEntityObjectList<T> GetObjects(bool refresh = false)
+        {
+            if (refresh)
+            {
+                context.Unload(typeof(T), 0);
+            }
+            var rows = new Factory(context).All().Where(e => Qualifier == null || Qualifier.Matches(e));
+            return new EntityObjectList<T>(FetchLimit > 0 ? rows.Take(FetchLimit) : rows);
+        }
+
+        private class Factory : ObjectFactory<T>
+        {
+            public Factory(ObjectContext context) : base(context)
+            {
+            }
+        }
+    }
+}

@@ -1,0 +1,31 @@
+// Stand-in for the Neo object-relational mapper: a scope in which lookups of the given entity types read the
+// store again instead of the context's cached objects.
+using System;
+
+namespace Neo.Core.Util
+{
+    public class ObjectContextUnloadType : IDisposable
+    {
+        private readonly ObjectContext context;
+
+        private readonly Type[] entityTypes;
+
+        public ObjectContextUnloadType(ObjectContext context, params Type[] entityTypes)
+        {
+            this.context = context;
+            this.entityTypes = entityTypes;
+            foreach (Type type in entityTypes)
+            {
+                context.Unload(type, 1);
+            }
+        }
+
+        public void Dispose()
+        {
+            foreach (Type type in entityTypes)
+            {
+                context.Unload(type, -1);
+            }
+        }
+    }
+}
