@@ -1,6 +1,7 @@
 // Stand-in for the Neo object-relational mapper: the base of every entity, a row of column values by name.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 namespace Neo.Core
@@ -42,13 +43,16 @@ namespace Neo.Core
         public void Delete()
         {
             IsDeleted = true;
-            Context.Track(this);
+            if (Context != null)
+            {
+                Context.Track(this);
+            }
         }
 
         public void SetChanged(bool changed)
         {
             IsChanged = changed;
-            if (changed)
+            if (changed && Context != null)
             {
                 Context.Track(this);
             }
@@ -82,6 +86,18 @@ namespace Neo.Core
         {
             Values[columnName] = value;
             SetChanged(true);
+        }
+
+        /// <summary>The row of T whose key is the value of a foreign key; null for none.</summary>
+        protected T GetRelated<T>(Guid key) where T : EntityObject, new()
+        {
+            return key == Guid.Empty ? null : new EntityFactory<T>(Context).FindObject(key);
+        }
+
+        /// <summary>The rows of T whose foreign key column holds the key given.</summary>
+        protected IEntityObjectList<T> GetChildren<T>(string foreignKeyColumn, Guid key) where T : EntityObject, new()
+        {
+            return new EntityObjectList<T>(new EntityFactory<T>(Context).All().Where(e => key.Equals(e.GetPathValue(foreignKeyColumn))));
         }
 
         /// <summary>Called when the entity has been created in a context, before its first use.</summary>

@@ -24,15 +24,8 @@ namespace Neo.Core
             {
                 context.Unload(typeof(T), 0);
             }
-            var rows = new Factory(context).All().Where(e => Qualifier == null || Qualifier.Matches(e));
+            var rows = new EntityFactory<T>(context).All().Where(e => Qualifier == null || Qualifier.Matches(e));
             return new EntityObjectList<T>(FetchLimit > 0 ? rows.Take(FetchLimit) : rows);
-        }
-
-        private class Factory : ObjectFactory<T>
-        {
-            public Factory(ObjectContext context) : base(context)
-            {
-            }
         }
     }
 }

@@ -67,3 +67,14 @@ namespace Neo.Core
         }
     }
 }
+
+namespace Neo.Core
+{
+    /// <summary>The factory of an entity class that has no generated factory of its own.</summary>
+    internal class EntityFactory<T> : ObjectFactory<T> where T : EntityObject, new()
+    {
+        public EntityFactory(ObjectContext context) : base(context)
+        {
+        }
+    }
+}

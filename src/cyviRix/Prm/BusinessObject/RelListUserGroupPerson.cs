@@ -1,0 +1,33 @@
+using System;
+using Neo.Core;
+
+namespace cyviRix.Prm.BusinessObject
+{
+    /// <summary>
+    /// The membership of a person in a user group.
+    /// </summary>
+    public class RelListUserGroupPerson : EntityObject
+    {
+        public RelListUserGroupPerson() : base("RelListUserGroupPerson", "RelListUserGroupPersonUid")
+        {
+        }
+
+        public Guid RelListUserGroupPersonUid
+        {
+            get { return GetValue<Guid>("RelListUserGroupPersonUid"); }
+            set { SetValue("RelListUserGroupPersonUid", value); }
+        }
+
+        public Guid ListUserGroupUid
+        {
+            get { return GetValue<Guid>("ListUserGroupUid"); }
+            set { SetValue("ListUserGroupUid", value); }
+        }
+
+        public Guid PersonUid
+        {
+            get { return GetValue<Guid>("PersonUid"); }
+            set { SetValue("PersonUid", value); }
+        }
+    }
+}

@@ -1,0 +1,33 @@
+using System;
+using Neo.Core;
+
+namespace cyviRix.Prm.BusinessObject
+{
+    /// <summary>
+    /// An inbound transmission: the raw message and the outbound request it answers.
+    /// </summary>
+    public class TransmissionData : EntityObject
+    {
+        public TransmissionData() : base("TransmissionData", "TransmissionDataUid")
+        {
+        }
+
+        public Guid TransmissionDataUid
+        {
+            get { return GetValue<Guid>("TransmissionDataUid"); }
+            set { SetValue("TransmissionDataUid", value); }
+        }
+
+        public string RawMessage
+        {
+            get { return GetValue<string>("RawMessage"); }
+            set { SetValue("RawMessage", value); }
+        }
+
+        public string RequestId
+        {
+            get { return GetValue<string>("RequestId"); }
+            set { SetValue("RequestId", value); }
+        }
+    }
+}
