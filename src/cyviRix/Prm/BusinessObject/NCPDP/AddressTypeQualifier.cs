@@ -1,0 +1,8 @@
+namespace cyviRix.Prm.BusinessObject.NCPDP
+{
+    public enum AddressTypeQualifier
+    {
+        SPI,
+        SOSO
+    }
+}

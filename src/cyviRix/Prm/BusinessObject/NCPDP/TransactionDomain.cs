@@ -1,0 +1,7 @@
+namespace cyviRix.Prm.BusinessObject.NCPDP
+{
+    public enum TransactionDomain
+    {
+        SCRIPT
+    }
+}

@@ -1,0 +1,11 @@
+using System.Xml.Serialization;
+
+namespace cyviRix.Prm.BusinessObject.NonEntityObjects.NCPDP.V2017071SCRIPT
+{
+    [XmlType(Namespace = "http://www.ncpdp.org/schema/SCRIPT")]
+    public enum TransactionErrorCode
+    {
+        [XmlEnum("4")]
+        Item4
+    }
+}
