@@ -501,8 +501,7 @@ namespace cyviRix.EPCS
                 {
                     if (!string.IsNullOrEmpty(CertificateElement.Value))
                     {
-                        X509Certificate2 x509 = new X509Certificate2();
-                        x509.Import(Convert.FromBase64String(CertificateElement.Value));
+                        X509Certificate2 x509 = new X509Certificate2(Convert.FromBase64String(CertificateElement.Value));
                         IntermediateCertificates.Add(x509);
                     }
                 }
@@ -540,8 +539,7 @@ namespace cyviRix.EPCS
                 {
                     if (!string.IsNullOrEmpty(CertificateElement.Value))
                     {
-                        X509Certificate2 x509 = new X509Certificate2();
-                        x509.Import(Convert.FromBase64String(CertificateElement.Value));
+                        X509Certificate2 x509 = new X509Certificate2(Convert.FromBase64String(CertificateElement.Value));
                         SRXCertificates.Add(x509);
                     }
                 }
@@ -605,8 +603,7 @@ namespace cyviRix.EPCS
             {
                 return false;
             }
-            X509Certificate2 UnVerifiedPublicKey = new X509Certificate2();
-            UnVerifiedPublicKey.Import(Convert.FromBase64String(publicKey));
+            X509Certificate2 UnVerifiedPublicKey = new X509Certificate2(Convert.FromBase64String(publicKey));
             RSACryptoServiceProvider rsa = UnVerifiedPublicKey.PublicKey.Key as RSACryptoServiceProvider;
             if (rsa == null)
             {
@@ -629,8 +626,7 @@ namespace cyviRix.EPCS
             string CheckBase64VerifiedPublicKey =
                                     "MIIFhzCCA2+gAwIBAgIQCgFCgAAAAUUjzX/QAAAAAjANBgkqhkiG9w0BAQsFADBNMQswCQYDVQQGEwJVUzESMBAGA1UEChMJSWRlblRydXN0MSowKAYDVQQDEyFJZGVuVHJ1c3QgR2xvYmFsIENvbW1vbiBSb290IENBIDEwHhcNMTQwMTE2MTgwNTA1WhcNMzQwMTE2MTgwNTA1WjBNMQswCQYDVQQGEwJVUzESMBAGA1UEChMJSWRlblRydXN0MSowKAYDVQQDEyFJZGVuVHJ1c3QgR2xvYmFsIENvbW1vbiBSb290IENBIDEwggIiMA0GCSqGSIb3DQEBAQUAA4ICDwAwggIKAoICAQDjVKkz1FWCKulaRdFUa7lbcivq6Hghs7pgCX/aeRPlkCa3A1Gm8qng+JbYglKibzDzg3GI20Awwm5QTyzZcFY0d9D2ZuHyIXgpzjJBM9u07Augg7QchB9eiRJaI0BAhy22TJaAEm3noJdrfeG4891S9KMrWZd/FOZQ8ScFknPz1mgjSwxrllJ2UMS2jZ8yEZfwE1wb/lTa8TjhXuBwtnmsx8EdYqQAYPSMI50+wQM/0d9GOkQzot/T/ICCh6M8+6YJsJ3DHsJNHsfmbGIUdbSdrG+ekQfYJJ8iX21knCGVsmSdySrrS4nHgnYQrmx2+1S94+LiwKGuuyicV8kV4i5fy1u9QaneI0V5xUdq7Cd886oqlApqcrdwS/f3TGm4rW3RTss50XygTglO8Gg7nwMWZd3G3U5HzBZKqkdvK+xxDSyLPEJ1tPeRzhKn2DDh88THEA7c7wnRNL+bLl2GdZdV72X4c1EP1uu6RT/Yz1kyjTznUgj/zwY1N8mM5Sld1juD6SSngL1OrM4ZM/8VkT+ryQIQOd9Uswgq02Wh8JH/nnrSJ/FTJys1/bQXrRbPQjawceH19noS4lv7QTYfE284Y2rKSad7D74pl9k0JOyMMTAh9DWLns6xfY/MZuwA2R8FjtbrGYl66gFXpYJpAd566z0MHKZiLqnrb98AIDkOkQIDAQABo2MwYTAOBgNVHQ8BAf8EBAMCAQYwDwYDVR0TAQH/BAUwAwEB/zAdBgNVHQ4EFgQU+PmLL3+QQ5+P5owstUm4T5KLFnQwHwYDVR0jBBgwFoAU+PmLL3+QQ5+P5owstUm4T5KLFnQwDQYJKoZIhvcNAQELBQADggIBAHMJpNlJnzf4TgIs/nTDjdgnUKXMi57Hq97icL39qChtoLfDFTcT2d36EBgrmsmDS6wHOTU7WRsSVOZlJTxxYrsp8uCVuQofrUPPvCMnT/hXiK2u7NHmGdjBpmV0WbUNrEIBQ5qr5nSvj7cElfG4e9rY9UfmY5uSxe9uP4YM9+xeIcthzBTl5E3QRa6+37SgcUMu3Zku9wxclxtNFmF7tuwBqtBILqMeWXloFbq+djLGOKypkLFEOL3CAOpHIuiyRpeqSXei4wCsSlphBrCQDTrwJd8Kq4ltXJikCrycvql7e/01FQljuAjf65xKmaN1loB6Ac7S81E6omcLeYv1ViU5mYrHezusQJmsh688z8K2VqVWyVsjl2RGdsAFCNsRPekI9Kqy54AN6eQ0zt4mS+nZxFH7WKkNWhn53qCx0U8RuKD3yU4ZMzdFYq55F5YgVheB4sreltLQ5FyCYgDhKMCLFM/BS0xljVEU1M1v0GFbZ50F2wIDQtHmmc2QY1sARZ/PCaHgV+a+Iqjih/sXMmW1kUSyq/RHZyBBPYgReMF/Ey0JJlgnNhghyaskWOJL4jpVVmde3j6BnEJfXtbuxZiaH9WVYQcM8ckhwXuPGmIDlBVq2rZnS7BTswAW9AwqO6fzlbgYgJ6Em9V1uMhiVHPEu7FLO+3OmERMoLCNKZDZ";
             #endregion
-            X509Certificate2 authority = new X509Certificate2();
-            authority.Import(Convert.FromBase64String(CheckBase64VerifiedPublicKey));
+            X509Certificate2 authority = new X509Certificate2(Convert.FromBase64String(CheckBase64VerifiedPublicKey));
             return authority;
         }
 
@@ -640,8 +636,7 @@ namespace cyviRix.EPCS
             string CheckBase64VerifiedPublicKey =
 "MIIEYDCCA0igAwIBAgICATAwDQYJKoZIhvcNAQELBQAwWTELMAkGA1UEBhMCVVMxGDAWBgNVBAoTD1UuUy4gR292ZXJubWVudDENMAsGA1UECxMERlBLSTEhMB8GA1UEAxMYRmVkZXJhbCBDb21tb24gUG9saWN5IENBMB4XDTEwMTIwMTE2NDUyN1oXDTMwMTIwMTE2NDUyN1owWTELMAkGA1UEBhMCVVMxGDAWBgNVBAoTD1UuUy4gR292ZXJubWVudDENMAsGA1UECxMERlBLSTEhMB8GA1UEAxMYRmVkZXJhbCBDb21tb24gUG9saWN5IENBMIIBIjANBgkqhkiG9w0BAQEFAAOCAQ8AMIIBCgKCAQEA2HX7NRY0WkG/Wq9cMAQUHK14RLXqJup1YcfNNnn4fNi9KVFmWSHjeavUeL6wLbCh1bI1FiPQzB6+Duir3MPJ1hLXp3JoGDG4FyKyPn66CG3G/dFYLGmgA/Aqo/Y/ISU937cyxY4nsyOl4FKzXZbpsLjFxZ+7xaBugkC7xScFNknWJidpDDSPzyd6KgqjQV+NHQOGgxXgVcHFmCye7Bpy3EjBPvmE0oSCwRvDdDa3ucc2Mnr4MrbQNq4iGDGMUHMhnv6DOzCIJOPpwX7e7ZjHH5IQip9bYi+dpLzVhW86/clTpyBLqtsgqyFOHQ1O5piF5asRR12dP8QjwOMUBm7+nQIDAQABo4IBMDCCASwwDwYDVR0TAQH/BAUwAwEB/zCB6QYIKwYBBQUHAQsEgdwwgdkwPwYIKwYBBQUHMAWGM2h0dHA6Ly9odHRwLmZwa2kuZ292L2ZjcGNhL2NhQ2VydHNJc3N1ZWRCeWZjcGNhLnA3YzCBlQYIKwYBBQUHMAWGgYhsZGFwOi8vbGRhcC5mcGtpLmdvdi9jbj1GZWRlcmFsJTIwQ29tbW9uJTIwUG9saWN5JTIwQ0Esb3U9RlBLSSxvPVUuUy4lMjBHb3Zlcm5tZW50LGM9VVM/Y0FDZXJ0aWZpY2F0ZTtiaW5hcnksY3Jvc3NDZXJ0aWZpY2F0ZVBhaXI7YmluYXJ5MA4GA1UdDwEB/wQEAwIBBjAdBgNVHQ4EFgQUrQx6dVzl85jEeZgOrCj9l/TnAvwwDQYJKoZIhvcNAQELBQADggEBAI9z2uF/gLGH9uwsz9GEYx728Yi3mvIRte9UrYpuGDco71wb5O9Qt2wmGCMiTR0mRyDpCZzicGJxqxHPkYnos/UqoEfAFMtOQsHdDA4b8Idb7OV316rgVNdF9IU+7LQd3nyKf1tNnJaK0KIyn9psMQz4pO9+c+iR3Ah6cFqgr2KBWfgAdKLI3VTKQVZHvenAT+0g3eOlCd+uKML80cgX2BLHb94u6b2akfI8WpQukSKAiaGMWMyDeiYZdQKlDn0KJnNR6obLB6jI/WNaNZvSr79PMUjBhHDbNXuaGQ/lj/RqDG8z2esccKIN47lQA2EC/0rskqTcLe4qNJMHtyznGI8=";
             #endregion
-            X509Certificate2 authority = new X509Certificate2();
-            authority.Import(Convert.FromBase64String(CheckBase64VerifiedPublicKey));
+            X509Certificate2 authority = new X509Certificate2(Convert.FromBase64String(CheckBase64VerifiedPublicKey));
             return authority;
         }
 
@@ -1493,8 +1488,7 @@ namespace cyviRix.EPCS
                 return $"\nVerifySignature: Empty digestValue, publicKey, digitalSignature";
             }
 
-            X509Certificate2 UnVerifiedPublicKey = new X509Certificate2();
-            UnVerifiedPublicKey.Import(Convert.FromBase64String(publicKey));
+            X509Certificate2 UnVerifiedPublicKey = new X509Certificate2(Convert.FromBase64String(publicKey));
             RSACryptoServiceProvider rsa = UnVerifiedPublicKey.PublicKey.Key as RSACryptoServiceProvider;
             if (rsa == null)
             {

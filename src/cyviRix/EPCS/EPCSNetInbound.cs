@@ -268,8 +268,7 @@ namespace cyviRix.EPCS
       if (string.IsNullOrEmpty(_Digest) || string.IsNullOrEmpty(_PublicKey) || string.IsNullOrEmpty(_Signature))
         return false;
 
-      X509Certificate2 publicKey = new X509Certificate2();
-      publicKey.Import(Convert.FromBase64String(_PublicKey));
+      X509Certificate2 publicKey = new X509Certificate2(Convert.FromBase64String(_PublicKey));
 
       RSACryptoServiceProvider tPublicKey = publicKey.PublicKey.Key as RSACryptoServiceProvider;
       if (tPublicKey == null)

@@ -490,7 +490,7 @@ namespace cyviRix.EPCS
 
                 // Sign XML with the above provider keyName
                 DeviceAuthenticationUserName(SignerProviderEPCSInfo);
-                XElement[] xmlElements = this.SignTwoFactorAuthentication(dataValueDictionary);
+                XElement[] xmlElements = this.SignTwoFactorAuthentication(dataValueDictionary).ToArray();
 
                 // Copying back to Medication Object the signature
 
