@@ -1,0 +1,117 @@
+using System;
+using System.Configuration;
+using System.Xml.Linq;
+using AppService.Core.Models.EPCS;
+using Corepoint;
+using cyviRix.EPCS;
+using cyviRix.Framework.Context;
+using cyviRix.Prm.BusinessObject;
+using Neo.Core;
+using Xunit;
+
+namespace EPCS.Tests
+{
+    /// <summary>
+    /// The Corepoint stand-in, started once for the tests at the address of the CorepointUrl setting.
+    /// </summary>
+    public class EngineFixture : IDisposable
+    {
+        public static CorepointServer Engine;
+
+        public EngineFixture()
+        {
+            if (Engine == null)
+            {
+                Engine = new CorepointServer(new Uri(ConfigurationManager.AppSettings["CorepointUrl"]).Port);
+            }
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    [CollectionDefinition("Engine")]
+    public class EngineCollection : ICollectionFixture<EngineFixture>
+    {
+    }
+
+    /// <summary>
+    /// A practice in a database of its own, created through the product's factories: a clinical
+    /// administrator and prescribers with their person, login and directory entry.
+    /// </summary>
+    public class Practice
+    {
+        public const string CustomerNumber = "C-1001";
+        public const string Password = "secret";
+        public const string Code = "424242";
+        public static readonly Guid ServiceSite = new Guid("5e7f0a3c-2b1d-4c6e-9f80-1a2b3c4d5e6f");
+
+        public readonly DBContext Database = new DBContext("test", Guid.NewGuid().ToString("N"));
+        public readonly PRMServerContext Server;
+        public readonly ObjectContext Context;
+        public readonly UserPRM Admin;
+
+        public Practice()
+        {
+            Server = new PRMServerContext(string.Empty, Database.Port, Database.Server, Database.Database, false);
+            Context = Database.GetObjectContext("test");
+            new ListUserGroupFactory(Context).CreateObject(SystemGuid.USERGROUP_CLINICALADMINISTRATORS);
+            Admin = AddUser("Ann", "Admin");
+            RelListUserGroupPerson member = Context.CreateObject<RelListUserGroupPerson>();
+            member.ListUserGroupUid = SystemGuid.USERGROUP_CLINICALADMINISTRATORS;
+            member.PersonUid = Admin.PersonUid;
+            Context.SaveChanges();
+        }
+
+        public UserPRM AddUser(string firstName, string lastName)
+        {
+            Person person = Context.CreateObject<Person>();
+            person.FirstName = firstName;
+            person.LastName = lastName;
+            UserPRM user = new UserPRMFactory(Context).CreateObject(person.PersonUid);
+            user.Login = (firstName + "." + lastName).ToLower();
+            user.SID = "S-1-5-21-" + Math.Abs(person.PersonUid.GetHashCode());
+            return user;
+        }
+
+        /// <summary>A prescriber with a directory entry and a signing account at the vendor.</summary>
+        public Provider AddProvider(string firstName, string lastName, string npi, string dea)
+        {
+            UserPRM user = AddUser(firstName, lastName);
+            Provider provider = new ProviderFactory(Context).CreateObject(user.PersonUid);
+            provider.DEA = dea;
+            provider.IsePrescribingEnabled = true;
+            ProviderDirectory entry = Context.CreateObject<ProviderDirectory>();
+            entry.ProviderUid = provider.PersonUid;
+            entry.ServiceSiteUid = ServiceSite;
+            entry.NPI = npi;
+            entry.DEANumber = dea;
+            entry.FirstName = firstName;
+            entry.LastName = lastName;
+            Context.SaveChanges();
+            EngineFixture.Engine.Signing.AddAccount(Email(provider), Password, Code, true);
+            return provider;
+        }
+
+        public static string Email(Provider provider)
+        {
+            return provider.Person.FirstName.ToLower() + "@" + provider.PersonUid.ToString("N") + ".example";
+        }
+
+        /// <summary>Enables EPCS for the provider: OTP signature of the provider, PIN vouch of the administrator.</summary>
+        public ProviderEPCS EnableEPCS(Provider provider)
+        {
+            var enable = new EPCSNetProvider(Server, CustomerNumber, "site-1", PinTypeEnum.OTP, "frontdesk", "CLINIC", "WS-1",
+                provider.PersonUid, provider, Email(provider), provider.DEA);
+            enable.EnterAuthenticationPassword(Password);
+            enable.EnterAuthenticationPin(Code);
+            XElement providerSignature = enable.Sign();
+            ProviderEPCS record = new ProviderEPCSFactory(Context).FindObject(provider.PersonUid);
+            var vouch = new EPCSNetVouchUserPRM(Server, CustomerNumber, "site-1", "admin", "CLINIC", "WS-1", Admin.PersonUid, Admin, record);
+            enable.Finish(vouch.Sign(), providerSignature);
+            Context.SaveChanges();
+            return record;
+        }
+    }
+}
