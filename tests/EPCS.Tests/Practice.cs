@@ -94,21 +94,39 @@ namespace EPCS.Tests
             return provider;
         }
 
+        /// <summary>The signing step with the OTP account's password and code entered.</summary>
+        public static T SignedWithOTP<T>(T step) where T : EPCSNet
+        {
+            step.EnterAuthenticationPassword(Password);
+            step.EnterAuthenticationPin(Code);
+            return step;
+        }
+
         public static string Email(Provider provider)
         {
             return provider.Person.FirstName.ToLower() + "@" + provider.PersonUid.ToString("N") + ".example";
         }
 
-        /// <summary>Enables EPCS for the provider: OTP signature of the provider, PIN vouch of the administrator.</summary>
-        public ProviderEPCS EnableEPCS(Provider provider)
+        /// <summary>
+        /// Enables EPCS for the provider: the provider's OTP signature, vouched by the administrator's PIN when no
+        /// provider has EPCS yet, else by the OTP signature of the voucher given.
+        /// </summary>
+        public ProviderEPCS EnableEPCS(Provider provider, ProviderEPCS voucher = null)
         {
             var enable = new EPCSNetProvider(Server, CustomerNumber, "site-1", PinTypeEnum.OTP, "frontdesk", "CLINIC", "WS-1",
                 provider.PersonUid, provider, Email(provider), provider.DEA);
-            enable.EnterAuthenticationPassword(Password);
-            enable.EnterAuthenticationPin(Code);
-            XElement providerSignature = enable.Sign();
+            XElement providerSignature = SignedWithOTP(enable).Sign();
             ProviderEPCS record = new ProviderEPCSFactory(Context).FindObject(provider.PersonUid);
-            var vouch = new EPCSNetVouchUserPRM(Server, CustomerNumber, "site-1", "admin", "CLINIC", "WS-1", Admin.PersonUid, Admin, record);
+            EPCSNet vouch;
+            if (voucher == null)
+            {
+                vouch = new EPCSNetVouchUserPRM(Server, CustomerNumber, "site-1", "admin", "CLINIC", "WS-1", Admin.PersonUid, Admin, record);
+            }
+            else
+            {
+                vouch = SignedWithOTP(new EPCSNetVouchProvider(Server, CustomerNumber, "site-1", PinTypeEnum.OTP, "frontdesk", "CLINIC", "WS-1",
+                    voucher.ProviderUid, voucher, EPCSNet.ProviderEPCSToInfo(record)));
+            }
             enable.Finish(vouch.Sign(), providerSignature);
             Context.SaveChanges();
             return record;
