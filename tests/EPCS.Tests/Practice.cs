@@ -89,9 +89,91 @@ namespace EPCS.Tests
             entry.DEANumber = dea;
             entry.FirstName = firstName;
             entry.LastName = lastName;
+            entry.AddressUid = AddAddress("1 Main St", "Springfield", "IL", "62701").AddressUid;
+            entry.IsEPCSEnabled = true;
+            entry.IsNewRxEnabled = true;
             Context.SaveChanges();
             EngineFixture.Engine.Signing.AddAccount(Email(provider), Password, Code, true);
             return provider;
+        }
+
+        public Address AddAddress(string line1, string city, string state, string zip)
+        {
+            Address address = Context.CreateObject<Address>();
+            address.Address1 = line1;
+            address.City = city;
+            address.State = state;
+            address.Zip = zip;
+            return address;
+        }
+
+        /// <summary>
+        /// A visit of a new patient at the service site with one prescription of the provider: a drug of the
+        /// schedule given ("2" to "5"), with its refills, for a pharmacy that takes EPCS or not; or one more
+        /// prescription in the visit of another.
+        /// </summary>
+        public RelVisitMedication AddPrescription(Provider provider, string schedule, short refills, bool epcsPharmacy = true, RelVisitMedication sameVisit = null)
+        {
+            Visit visit = sameVisit == null ? AddVisit() : sameVisit.Visit;
+            MasterPharmacy master = Context.CreateObject<MasterPharmacy>();
+            master.PharmacyID = "1400001";
+            master.Name = "Corner Pharmacy";
+            master.IsEPCSPharmacy = epcsPharmacy;
+            ListPharmacy pharmacy = Context.CreateObject<ListPharmacy>();
+            pharmacy.MasterPharmacyUid = master.MasterPharmacyUid;
+            MedicationSIG sig = Context.CreateObject<MedicationSIG>();
+            sig.ProviderUid = provider.PersonUid;
+            sig.PharmacyUid = pharmacy.ListPharmacyUid;
+            sig.Name = "Oxycodone 5 mg tablet";
+            sig.Strength = "5 mg";
+            sig.NDC = "00406055201";
+            sig.FDB_MEDID = 4321;
+            sig.ScheduleEPCS = schedule;
+            sig.ControlledScheduleTag = "CII";
+            sig.DetailQuantity = "30";
+            sig.DetailPatientInstructions = "1 tablet every 6 hours as needed";
+            sig.WrittenDate = "20261214";
+            sig.RefillQuantity = refills;
+            sig.DetailFillInstructions = "Brand only";
+            sig.CreatedDateTime = System.DateTime.Now;
+            RelVisitMedication rvm = Context.CreateObject<RelVisitMedication>();
+            rvm.VisitUid = visit.VisitUid;
+            rvm.MedicationSIGUid = sig.MedicationSIGUid;
+            rvm.PharmacyUid = pharmacy.ListPharmacyUid;
+            rvm.Prescribed = true;
+            Context.SaveChanges();
+            return rvm;
+        }
+
+        private Visit AddVisit()
+        {
+            Person person = Context.CreateObject<Person>();
+            person.FirstName = "Pat";
+            person.LastName = "Patient";
+            person.Address1Uid = AddAddress("9 Elm St", "Springfield", "IL", "62704").AddressUid;
+            Patient patient = Context.CreateObject<Patient>();
+            patient.PersonUid = person.PersonUid;
+            Visit visit = Context.CreateObject<Visit>();
+            visit.PatientUid = person.PersonUid;
+            visit.ServiceSiteUid = ServiceSite;
+            return visit;
+        }
+
+        /// <summary>The medication signing step for the prescriptions, each marked ready.</summary>
+        public EPCSNetMedication Medication(Provider provider, params RelVisitMedication[] prescriptions)
+        {
+            IEntityObjectList<RelVisitMedication> list = ObjectContext.EntityMapFactory.CreateEntityList<RelVisitMedication>();
+            foreach (RelVisitMedication rvm in prescriptions)
+            {
+                list.Add(rvm);
+            }
+            var signing = SignedWithOTP(new EPCSNetMedication(Server, CustomerNumber, "site-1", PinTypeEnum.OTP, "frontdesk", "CLINIC", "WS-1",
+                provider.PersonUid, list));
+            foreach (RelVisitMedication rvm in prescriptions)
+            {
+                signing.ClickCheckBoxMarkReadyEPCS(rvm.RelVisitMedicationUid.ToString(), true);
+            }
+            return signing;
         }
 
         /// <summary>The signing step with the OTP account's password and code entered.</summary>
