@@ -89,7 +89,7 @@ namespace cyviRix.EPCS
                                         }
                                     }
                                     var pd = ProviderDirectory.GetProviderDirectory(rvm.MedicationSIG.Provider, rvm.Visit.ServiceSiteUid);
-                                    if (pd != null && IsEPCSGoldEnabled(pd, isUseMeaningful: true))
+                                    if (pd != null && IsEPCSGoldEnabled(pd, requireSurescriptsEPCSEnabled: true))
                                     {
                                         // The state, NCPDP and provider collections stay free of
                                         // duplicates. Each medication is still added once, so two

@@ -58,7 +58,7 @@ namespace cyviRix.EPCS
 
                 // The lookup returns name/value pairs where Value is compared with the current NDC
                 // and Name is sent as the NdcId, so the two fields play different roles.
-                var nvpList = new NameValuePairFactory(rvm.Context).FetchEntityList("LoadEPCSGoldUnknownNDC", new[] { "@medid", rvm.MedicationSIG.FDB_MEDID });
+                var nvpList = new NameValuePairFactory(rvm.Context).FetchEntityList("LoadEPCSGoldUnknownNDC", new object[] { "@medid", rvm.MedicationSIG.FDB_MEDID });
                 if (nvpList == null) { return null; }
                 if (nvpList.Count() == 0) { return null; }
 

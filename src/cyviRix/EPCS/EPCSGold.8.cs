@@ -27,8 +27,8 @@ namespace cyviRix.EPCS
 															ProviderDirectory providerDirectory,
 															string email,
 															string auditSubType,
-															string details,
-															string transmissionStatus
+															string details = null,
+															string transmissionStatus = null
 															)
 		{
 			// Decides both the audit type and whether the FirstVouch or Vouch block is written.
@@ -121,7 +121,7 @@ namespace cyviRix.EPCS
 		/// Builds the audit document for a controlled medication. Its shape matches the enable
 		/// entry, but AuditType is always "Medication" and it adds patient and drug identifiers.
 		/// </summary>
-		private XDocument AuditEntryEPCSGold_Medication_XML(UserPRM user, RelVisitMedication rvm, string auditSubType, string details, string transmissionStatus)
+		private XDocument AuditEntryEPCSGold_Medication_XML(UserPRM user, RelVisitMedication rvm, string auditSubType, string details = null, string transmissionStatus = null)
 		{
 			// Both the directory entry and the EPCS record are dereferenced below without null
 			// checks, so they must exist for this provider and site.
@@ -236,7 +236,7 @@ namespace cyviRix.EPCS
 					new XElement("Strength", rvm.MedicationSIG.Strength),
 					new XElement("Quantity", rvm.MedicationSIG.DetailQuantity),
 					new XElement("Directions", rvm.MedicationSIG.DetailPatientInstructions),
-					new XElement("WrittenDate", rvm.MedicationSIG.DetailPatientInstructions),
+					new XElement("WrittenDate", rvm.MedicationSIG.WrittenDate),
 					new XElement("EarliestFillDate", rvm.MedicationSIG.EarliestFillDate),
 					new XElement("RefillQualifier", "R"),
 					new XElement("RefillQuantity", rvm.MedicationSIG.RefillQuantity),
