@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Web;
+using System.Net;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using CaldeTro;
@@ -145,7 +145,7 @@ namespace Corepoint
                     return Html(session.Step, "<form method=\"post\"><input type=\"hidden\" name=\"SessionId\" value=\"" + id + "\"/>" + npiField
                         + "<button type=\"submit\">Complete</button></form>");
                 }
-                return Html(session.Step, HttpUtility.HtmlEncode(Complete(session, HttpUtility.ParseQueryString(form)["npi"])));
+                return Html(session.Step, WebUtility.HtmlEncode(Complete(session, FormValue(form, "npi"))));
             }
         }
 
@@ -356,7 +356,15 @@ namespace Corepoint
 
         private static string Html(string title, string body)
         {
-            return "<html><head><title>" + HttpUtility.HtmlEncode(title) + "</title></head><body><h1>" + HttpUtility.HtmlEncode(title) + "</h1>" + body + "</body></html>";
+            return "<html><head><title>" + WebUtility.HtmlEncode(title) + "</title></head><body><h1>" + WebUtility.HtmlEncode(title) + "</h1>" + body + "</body></html>";
+        }
+
+        /// <summary>A field of a posted form (application/x-www-form-urlencoded); null when it is absent.</summary>
+        private static string FormValue(string form, string name)
+        {
+            return form.Split('&').Select(pair => pair.Split(new[] { '=' }, 2))
+                .Where(pair => pair.Length == 2 && WebUtility.UrlDecode(pair[0]) == name)
+                .Select(pair => WebUtility.UrlDecode(pair[1])).FirstOrDefault();
         }
     }
 }

@@ -1,5 +1,11 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Configuration;
+using System.Net;
+using System.Text;
+using CaldeTro;
+using cyviRix.FrameworkBO.Util;
 using System.Xml.Linq;
 using AppService.Core.Models.EPCS;
 using Corepoint;
@@ -73,6 +79,54 @@ namespace EPCS.Tests
             user.Login = (firstName + "." + lastName).ToLower();
             user.SID = "S-1-5-21-" + Math.Abs(person.PersonUid.GetHashCode());
             return user;
+        }
+
+        /// <summary>
+        /// The rows the EPCS vendor service needs: the practice's settings and customer number, the active
+        /// e-prescribing integration partner and the eRx monitor job; and the service itself.
+        /// </summary>
+        public EPCSGold Gold(string practiceName = "Smith & Jones Clinic")
+        {
+            if (new ListIntegrationPartnerFactory(Context).FindObject(SystemGuid.ListIntegrationPartnerSurescriptseRxServiceUid) == null)
+            {
+                new ListIntegrationPartnerFactory(Context).CreateObject(SystemGuid.ListIntegrationPartnerSurescriptseRxServiceUid);
+                PracticeSettings settings = Context.CreateObject<PracticeSettings>();
+                settings.Name = practiceName;
+                settings.MainAddressUid = AddAddress("1 Main St", "Springfield", "IL", "62701").AddressUid;
+                new JobScheduleFactory(Context).CreateObject(SystemGuid.JobScheduledERxMonitor);
+                ListProductParameter customer = Context.CreateObject<ListProductParameter>();
+                customer.ParameterName = "RegistrationCustomerNumber";
+                customer.StringValue = CustomerNumber;
+                Context.SaveChanges();
+            }
+            return new EPCSGold(Server, new CorepointDirectClientUtil(), CustomerNumber, "admin", "CLINIC", "WS-1");
+        }
+
+        public static ProviderDirectory Directory(Provider provider)
+        {
+            return ProviderDirectory.GetProviderDirectory(provider, ServiceSite);
+        }
+
+        /// <summary>Completes the person's step on the vendor's page, as its form would post it.</summary>
+        public static string Post(EpcsUIResponse launch, string npi = null)
+        {
+            string form = string.Join("&", launch.FormVariables.Select(v => v.Name + "=" + Uri.EscapeDataString(v.Value)));
+            if (npi != null)
+            {
+                form += "&npi=" + npi;
+            }
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(launch.URL);
+            request.Method = "POST";
+            request.ContentType = "application/x-www-form-urlencoded";
+            byte[] body = Encoding.UTF8.GetBytes(form);
+            using (Stream stream = request.GetRequestStream())
+            {
+                stream.Write(body, 0, body.Length);
+            }
+            using (WebResponse response = request.GetResponse())
+            {
+                return new StreamReader(response.GetResponseStream()).ReadToEnd();
+            }
         }
 
         /// <summary>A prescriber with a directory entry and a signing account at the vendor.</summary>
