@@ -1,6 +1,6 @@
 // Stand-in for the EPCS vendor's web service and UI (eRxCaldeTro-WS and eRxCaldeTro-UI), answered from the
 // state it keeps: organisations, prescribers with their status and DEA grants, a drug schedule table by NDC and
-// prescriptions with their status labels. The UI launches answer a page of this stand-in; posting that page
+// prescriptions with their status labels (RXRECEIVED until the prescriber signs them). The UI launches answer a page of this stand-in; posting that page
 // completes the step a person does at the vendor.
 using System;
 using System.Collections.Generic;
@@ -80,10 +80,12 @@ namespace Corepoint
 
         public XElement WebService(string contents)
         {
-            object item = Read<EpcsRequest>(contents).EpcsRequestBody.Item;
+            EpcsRequest request = Read<EpcsRequest>(contents);
             lock (state)
             {
-                return Write(new EpcsResponse { EpcsResponseBody = new EpcsResponseEpcsResponseBody { Item = Answer(item) } });
+                var setUp = request.EpcsRequestBody.Item as EpcsRequestEpcsRequestBodyWsSetUpOrganizationStatusRequest;
+                object answer = setUp != null ? SetUpOrganization(request.EpcsRequestHeader.SourceOrganizationId) : Answer(request.EpcsRequestBody.Item);
+                return Write(new EpcsResponse { EpcsResponseBody = new EpcsResponseEpcsResponseBody { Item = answer } });
             }
         }
 
@@ -179,15 +181,16 @@ namespace Corepoint
             }
             foreach (string prescription in session.Prescriptions)
             {
-                prescriptions[prescription].AddRange(new[] { StatusLabel.RXSIGNED, StatusLabel.RXINQUEUE, StatusLabel.RXTRANSMITTED, StatusLabel.RXDELIVEREDTOPHARMACY });
+                prescriptions[prescription] = new List<StatusLabel> { StatusLabel.RXSIGNED, StatusLabel.RXINQUEUE, StatusLabel.RXTRANSMITTED, StatusLabel.RXDELIVEREDTOPHARMACY };
             }
             return "Signed and sent: " + string.Join(", ", session.Prescriptions) + ".";
         }
 
-        private object Answer(EpcsRequestEpcsRequestBodyWsSetUpOrganizationStatusRequest request)
+        /// <summary>Registers an organisation by its id; one already registered answers error 302.</summary>
+        private object SetUpOrganization(string organizationId)
         {
             var response = new EpcsResponseEpcsResponseBodyWsSetUpOrganizationStatusResponseOrganizationResponse { Status = _EpcsResponseOrganizationResponseStatus.Success };
-            if (!organizations.Add(request.OrganizationLabel ?? request.OrganizationName))
+            if (!organizations.Add(organizationId))
             {
                 response.Status = _EpcsResponseOrganizationResponseStatus.Failure;
                 response.Error = new EpcsResponseEpcsResponseBodyWsSetUpOrganizationStatusResponseOrganizationResponseError { ErrorCode = "302", ErrorText = "Organization already exists" };
@@ -332,7 +335,6 @@ namespace Corepoint
 
         private object Answer(object request)
         {
-            if (request is EpcsRequestEpcsRequestBodyWsSetUpOrganizationStatusRequest) return Answer((EpcsRequestEpcsRequestBodyWsSetUpOrganizationStatusRequest)request);
             if (request is EpcsRequestEpcsRequestBodyWsInvitePrescriberRequest) return Answer((EpcsRequestEpcsRequestBodyWsInvitePrescriberRequest)request);
             if (request is EpcsRequestEpcsRequestBodyWsGetPrescriberStatusRequest) return Answer((EpcsRequestEpcsRequestBodyWsGetPrescriberStatusRequest)request);
             if (request is EpcsRequestEpcsRequestBodyWsAddInactiveGrantRequest) return Answer((EpcsRequestEpcsRequestBodyWsAddInactiveGrantRequest)request);

@@ -25,8 +25,13 @@ namespace EPCS.Tests
             Assert.Equal(Practice.CustomerNumber, EPCSGold.GetCustomerNumber(practice.Context));
             Assert.Single(new TransmissionOutboundFactory(practice.Context).Find("Description = {0}", "EPCSGold: WSSetUpOrganizationStatus"),
                 t => t.Status == TransmissionOutbound.Statuss.Processed && t.RawMessage.Contains("Success"));
-            var twin = new Practice();
-            Assert.StartsWith("SmithJonesClinic_", twin.Gold().SetOrganization(twin.Context));
+
+            ListProductParameter stored = new ListProductParameterFactory(practice.Context).FindObject(new System.Guid("3E15CBA0-DA47-46F2-A8C7-3E2DF1F715C4"));
+            stored.StringValue = null;
+            practice.Context.SaveChanges();
+            gold.SetOrganization(practice.Database.GetObjectContext("again"));
+            Assert.Equal(key, EPCSGold.GetOrganization(practice.Database.GetObjectContext("check")));
+            Assert.Contains(new TransmissionOutboundFactory(practice.Context).Find("Description = {0}", "EPCSGold: WSSetUpOrganizationStatus"), t => t.RawMessage.Contains("302"));
         }
 
         [Fact]
@@ -57,6 +62,28 @@ namespace EPCS.Tests
             Assert.True(entry.IsEPCSGoldDEAEnabled);
             Assert.Contains(EngineFixture.Engine.DirectoryUpdates, d => (string)d.Element("Prescriber").Element("NPI") == entry.NPI);
             Assert.Contains(EngineFixture.Engine.Audits, a => (string)a.Element("AuditSubType") == "GrantComplete" && (string)a.Element("SigningInstance") == entry.ProviderDirectoryUid.ToString());
+        }
+    
+
+        [Fact]
+        public void APrescriptionSignedAtTheVendorMovesThroughItsStatusesToDelivered()
+        {
+            EPCSGold gold = practice.Gold();
+            Provider provider = practice.AddProvider("Sid", "Signer", "8888888881", "AS8888880");
+            ProviderDirectory entry = practice.MakeGold(gold, provider);
+            RelVisitMedication rvm = practice.AddGoldPrescription(provider, "ORDER-" + System.Guid.NewGuid().ToString("N"));
+
+            EpcsUIResponse launch = gold.UILaunchSigningRequest(provider.Person.UserPRMPerson, entry, rvm.Visit, true);
+            Assert.Equal(SystemGuid.eRxEPCSGold1AwaitUid, rvm.eRxStatusUid);
+            Assert.Contains("action='" + launch.URL + "'", EPCSGold.GeneratePostHTML(launch));
+            Practice.Post(launch);
+            gold.GetPrescriptionStatus(rvm.Visit);
+
+            Assert.Equal(SystemGuid.eRxSentSuccessfulStatusUid, rvm.eRxStatusUid);
+            Assert.Equal(RelVisitMedication.Statuss.Sent, rvm.Status);
+            var subTypes = EngineFixture.Engine.Audits.Where(a => (string)a.Element("RelVisitMedicationUid") == rvm.RelVisitMedicationUid.ToString())
+                .Select(a => (string)a.Element("AuditSubType")).ToArray();
+            Assert.Equal(new[] { "Signed", "Queued", "Send", "Response" }, subTypes);
         }
     }
 }

@@ -102,6 +102,47 @@ namespace EPCS.Tests
             return new EPCSGold(Server, new CorepointDirectClientUtil(), CustomerNumber, "admin", "CLINIC", "WS-1");
         }
 
+        /// <summary>
+        /// Makes the provider EPCS Gold as the vendor does: invited by the administrator, identity proofed on
+        /// the vendor's page and approved by the staff.
+        /// </summary>
+        public ProviderDirectory MakeGold(EPCSGold gold, Provider provider)
+        {
+            ProviderDirectory entry = Directory(provider);
+            gold.InvitePrescriber(Admin, entry, Email(provider));
+            gold.GetPrescriberStatus(Context, provider.PersonUid, true);
+            Context.SaveChanges();
+            Post(gold.POBLogin(provider.Person.UserPRMPerson, entry, true), entry.NPI);
+            gold.GetPrescriberStatus(Context, provider.PersonUid);
+            Post(gold.LogicalAccessControl(Admin, entry, entry.NPI, true));
+            gold.GetPrescriberStatus(Context, provider.PersonUid);
+            Context.SaveChanges();
+            return entry;
+        }
+
+        /// <summary>
+        /// A prescription waiting for its EPCS Gold signature, with the completed outbound NEWRX
+        /// transmission of the order number given.
+        /// </summary>
+        public RelVisitMedication AddGoldPrescription(Provider provider, string orderNumber)
+        {
+            RelVisitMedication rvm = AddPrescription(provider, "2", 0);
+            TransmissionOutbound outbound = Context.CreateObject<TransmissionOutbound>();
+            outbound.TransmissionType = "NEWRX";
+            outbound.Status = TransmissionOutbound.Statuss.COMPLETED;
+            outbound.EnqueuedTimestamp = System.DateTime.Now;
+            outbound.RawMessage = new XElement("Results", new XElement("eRxOutbound", new XAttribute("OrderNumber", orderNumber))).ToString();
+            outbound.TransmissionControlXML = new XElement("NewRx", new XElement("RelVisitMedicationUid", rvm.RelVisitMedicationUid), new XElement("IsEPCSGold", true)).ToString();
+            rvm.eRxStatusUid = SystemGuid.eRxEPCSGold0SignatureRequiredUid;
+            rvm.eRxRequest = new cyviRix.Prm.BusinessObject.NonEntityObjects.eRxRequestData
+            {
+                TransmissionInfo = new cyviRix.Prm.BusinessObject.NonEntityObjects.TransmissionInfoData { OrderUid = outbound.TransmissionOutboundUid }
+            };
+            new TransmissionConfigurationFactory(Context).CreateObject(SystemGuid.eRxMessageType_new_rx).MaxSendAttempts = 3;
+            Context.SaveChanges();
+            return rvm;
+        }
+
         public static ProviderDirectory Directory(Provider provider)
         {
             return ProviderDirectory.GetProviderDirectory(provider, ServiceSite);
@@ -205,6 +246,9 @@ namespace EPCS.Tests
             person.FirstName = "Pat";
             person.LastName = "Patient";
             person.Address1Uid = AddAddress("9 Elm St", "Springfield", "IL", "62704").AddressUid;
+            ListGender gender = Context.CreateObject<ListGender>();
+            gender.ANSICode = "F";
+            person.GenderUid = gender.ListGenderUid;
             Patient patient = Context.CreateObject<Patient>();
             patient.PersonUid = person.PersonUid;
             Visit visit = Context.CreateObject<Visit>();
