@@ -37,7 +37,8 @@ namespace Neo.Core
             return CreateObject<T>(Guid.NewGuid());
         }
 
-        internal T CreateObject<T>(Guid key) where T : EntityObject, new()
+        /// <summary>Creates the entity with the key given.</summary>
+        public T CreateObject<T>(Guid key) where T : EntityObject, new()
         {
             T entity = new T();
             entity.Context = this;

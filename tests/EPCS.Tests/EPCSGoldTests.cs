@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using CaldeTro;
 using cyviRix.EPCS;
@@ -84,6 +85,53 @@ namespace EPCS.Tests
             var subTypes = EngineFixture.Engine.Audits.Where(a => (string)a.Element("RelVisitMedicationUid") == rvm.RelVisitMedicationUid.ToString())
                 .Select(a => (string)a.Element("AuditSubType")).ToArray();
             Assert.Equal(new[] { "Signed", "Queued", "Send", "Response" }, subTypes);
+        }
+    
+
+        /// <summary>A Schedule II prescription of the provider not yet prescribed, for an EPCS pharmacy on the network.</summary>
+        private RelVisitMedication ReadyForDrugCheck(Provider provider, string ndc)
+        {
+            RelVisitMedication rvm = practice.AddPrescription(provider, "2", 0);
+            rvm.Prescribed = false;
+            rvm.MedicationSIG.NDC = ndc;
+            rvm.MedicationSIG.FederalDEAClassCode = "2";
+            MasterPharmacy pharmacy = rvm.MedicationSIG.Pharmacy.MasterPharmacy;
+            pharmacy.NPI = "1999999992";
+            pharmacy.ServiceLevelCodeNull = 1;
+            pharmacy.PharmacyClearinghouseUid = SystemGuid.PharmacyClearinghouseSureScriptsUid;
+            if (pharmacy.PharmacyClearinghouse == null)
+            {
+                practice.Context.CreateObject<PharmacyClearinghouse>(SystemGuid.PharmacyClearinghouseSureScriptsUid);
+            }
+            SIGDetail detail = practice.Context.CreateObject<SIGDetail>();
+            detail.MedicationSIGUid = rvm.MedicationSIGUid;
+            detail.Quantity = " 30 ";
+            detail.DirectionEPrescribe = "1 tablet every 6 hours as needed";
+            practice.Context.SaveChanges();
+            return rvm;
+        }
+
+        [Fact]
+        public void TheDrugCheckCachesTheVendorsScheduleAndFallsBackToKnownNDCs()
+        {
+            EPCSGold gold = practice.Gold();
+            Provider provider = practice.AddProvider("Dee", "Drug", "9999999990", "AD9999995");
+            practice.MakeGold(gold, provider);
+            EngineFixture.Engine.Vendor.AddDrug("00406055201", "2", "Oxycodone 5 mg tablet");
+            RelVisitMedication known = ReadyForDrugCheck(provider, "00406055201");
+            RelVisitMedication unknown = ReadyForDrugCheck(provider, "99999999999");
+            var both = new List<RelVisitMedication> { known, unknown };
+
+            Assert.True(gold.GetEPCSDrugCheckRequest(both));
+
+            Assert.Equal("00406055201", unknown.MedicationSIG.NDC);
+            ScheduleEPCS cached = Assert.Single(new ScheduleEPCSFactory(practice.Database.GetObjectContext("check")).Find("medid = {0}", known.MedicationSIG.FDB_MEDID));
+            Assert.Equal((short)2, cached.Schedule);
+            Assert.Equal("IL", cached.PrescriberStateCode);
+            Assert.Equal("1400001", cached.PharmacyID);
+            int calls = new TransmissionOutboundFactory(practice.Context).Find("Description = {0}", "EPCSGold: WSGetEPCSDrugCheckRequest").Count;
+            Assert.False(gold.GetEPCSDrugCheckRequest(both));
+            Assert.Equal(calls, new TransmissionOutboundFactory(practice.Context).Find("Description = {0}", "EPCSGold: WSGetEPCSDrugCheckRequest").Count);
         }
     }
 }
