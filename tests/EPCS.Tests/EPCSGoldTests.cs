@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Xml.Linq;
 using CaldeTro;
 using cyviRix.EPCS;
 using cyviRix.Prm.BusinessObject;
@@ -132,6 +133,80 @@ namespace EPCS.Tests
             int calls = new TransmissionOutboundFactory(practice.Context).Find("Description = {0}", "EPCSGold: WSGetEPCSDrugCheckRequest").Count;
             Assert.False(gold.GetEPCSDrugCheckRequest(both));
             Assert.Equal(calls, new TransmissionOutboundFactory(practice.Context).Find("Description = {0}", "EPCSGold: WSGetEPCSDrugCheckRequest").Count);
+        }
+    
+
+        /// <summary>An NCPDP SCRIPT message of the body given for the order, as the pharmacy network sends it.</summary>
+        private static string Script(string body, string orderNumber, string sender)
+        {
+            XNamespace ns = "http://www.ncpdp.org/schema/SCRIPT";
+            return new XElement(ns + "Message",
+                new XElement(ns + "Header", new XElement(ns + "PrescriberOrderNumber", orderNumber),
+                    new XElement(ns + "SenderSoftware", new XElement(ns + "SenderSoftwareDeveloper", sender))),
+                new XElement(ns + "Body", new XElement(ns + body))).ToString();
+        }
+
+        private TransmissionData Inbound(string script, TransmissionOutbound answered)
+        {
+            TransmissionData inbound = practice.Context.CreateObject<TransmissionData>();
+            inbound.RawMessage = new XElement("Response", new XElement("ParsedContent", System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(script)))).ToString();
+            inbound.RequestId = answered.TransmissionOutboundUid.ToString();
+            return inbound;
+        }
+
+        [Fact]
+        public void APharmacysStatusIsForwardedToTheVendorAndQueuesTheAudit()
+        {
+            EPCSGold gold = practice.Gold();
+            Provider provider = practice.AddProvider("Ula", "Update", "1212121218", "AU1212128");
+            practice.MakeGold(gold, provider);
+            string order = "ORDER-" + System.Guid.NewGuid().ToString("N");
+            RelVisitMedication rvm = practice.AddGoldPrescription(provider, order);
+            gold.UILaunchSigningRequest(provider.Person.UserPRMPerson, Practice.Directory(provider), rvm.Visit, true);
+            TransmissionOutbound outbound = new TransmissionOutboundFactory(practice.Context).FindObject(rvm.eRxRequest.TransmissionInfo.OrderUid);
+            outbound.Status = TransmissionOutbound.Statuss.InProcess;
+
+            Assert.Null(EPCSGold.UpdatePrescriptionStatus(practice.Server, Inbound(Script("Status", order, "EPCSGold"), outbound), outbound, rvm.RelVisitMedicationUid));
+            Assert.Equal(new[] { "RXRECEIVED" }, EngineFixture.Engine.Vendor.PrescriptionLabels(order));
+            Assert.NotNull(EPCSGold.UpdatePrescriptionStatus(practice.Server, Inbound(Script("Status", order, "Corner Pharmacy"), outbound), outbound, rvm.RelVisitMedicationUid));
+            Assert.Equal(new[] { "RXRECEIVED", "RXDELIVEREDTOPHARMACY" }, EngineFixture.Engine.Vendor.PrescriptionLabels(order));
+
+            EPCSGold.InsertAuditQueued(practice.Database, Inbound(Script("Verify", order, "Corner Pharmacy"), outbound));
+
+            Assert.Equal(TransmissionOutbound.Statuss.COMPLETED, outbound.Status);
+            Assert.Contains(EngineFixture.Engine.Audits, a => (string)a.Element("AuditSubType") == "Queued" && (string)a.Element("RelVisitMedicationUid") == rvm.RelVisitMedicationUid.ToString());
+        }
+
+        [Fact]
+        public void AnOrderTheVendorDoesNotKnowFailsWithAnNCPDPErrorMessage()
+        {
+            EPCSGold gold = practice.Gold();
+            Provider provider = practice.AddProvider("Eve", "Error", "1313131316", "AE1313136");
+            practice.MakeGold(gold, provider);
+            RelVisitMedication rvm = practice.AddGoldPrescription(provider, "ORDER-UNKNOWN-" + System.Guid.NewGuid().ToString("N"));
+            rvm.eRxStatusUid = SystemGuid.eRxEPCSGold1AwaitUid;
+            practice.Context.SaveChanges();
+            cyviRix.Framework.Context.PRMServerContext.Current = practice.Server;
+            try
+            {
+                Assert.NotNull(gold.PrescriptionStatusJob());
+            }
+            finally
+            {
+                cyviRix.Framework.Context.PRMServerContext.Current = null;
+            }
+
+            var check = practice.Database.GetObjectContext("check");
+            RelVisitMedication failed = new RelVisitMedicationFactory(check).FindObject(rvm.RelVisitMedicationUid);
+            TransmissionOutbound outbound = new TransmissionOutboundFactory(check).FindObject(failed.eRxRequest.TransmissionInfo.OrderUid);
+            Assert.Equal(SystemGuid.eRxSentFailureStatusUid, failed.eRxStatusUid);
+            Assert.StartsWith("404: Prescription", failed.StatusMessage);
+            Assert.Equal(TransmissionOutbound.Statuss.Failed, outbound.Status);
+            Assert.Equal(3, outbound.NumberOfTransmissionAttempts);
+            var answer = new Neo.Core.Qualifiers.DynamicQualifier();
+            answer.AppendCondition("RequestId", Neo.Core.Qualifiers.DynamicQualifier.ComparisonType.Equal, outbound.TransmissionOutboundUid.ToString());
+            TransmissionData error = Assert.Single(new Neo.Core.FetchSpecification<TransmissionData>(check) { Qualifier = answer.Qualifer }.GetObjects());
+            Assert.Contains("<Error>", System.Text.Encoding.UTF8.GetString(System.Convert.FromBase64String(XElement.Parse(error.RawMessage).Element("ParsedContent").Value)));
         }
     }
 }
