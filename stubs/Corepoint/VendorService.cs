@@ -68,6 +68,19 @@ namespace Corepoint
             }
         }
 
+        /// <summary>Withdraws a prescriber's enrolment, as the vendor's staff do: DISABLED, every grant inactive.</summary>
+        public void DisablePrescriber(string npi)
+        {
+            lock (state)
+            {
+                prescribers[npi].Status = "DISABLED";
+                foreach (string dea in prescribers[npi].Grants.Keys.ToList())
+                {
+                    prescribers[npi].Grants[dea] = "INACTIVE";
+                }
+            }
+        }
+
         /// <summary>The status labels a prescription has gone through.</summary>
         public List<string> PrescriptionLabels(string sourcePrescriptionId)
         {

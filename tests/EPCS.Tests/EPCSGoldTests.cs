@@ -4,6 +4,7 @@ using System.Xml.Linq;
 using CaldeTro;
 using cyviRix.EPCS;
 using cyviRix.Prm.BusinessObject;
+using cyviRix.Prm.BusinessObject.NonEntityObjects;
 using Xunit;
 
 namespace EPCS.Tests
@@ -46,6 +47,7 @@ namespace EPCS.Tests
 
             Assert.Equal("Invite Status: INVITED", gold.InvitePrescriber(practice.Admin, entry, "gil@clinic.example"));
             Assert.Equal("INVITED", gold.GetPrescriberStatus(practice.Context, provider.PersonUid, true)[entry.NPI]);
+            gold.SetTargetMessage(entry, "gil@clinic.example", practice.Admin.PersonUid);
             practice.Context.SaveChanges();
             Assert.True(EPCSGold.IsProviderInvited(practice.Context, provider.PersonUid));
 
@@ -53,6 +55,8 @@ namespace EPCS.Tests
             Assert.Equal("IDPVERIFIED", gold.GetPrescriberStatus(practice.Context, provider.PersonUid)[entry.NPI]);
             practice.Context.SaveChanges();
             Assert.True(EPCSGold.IsProviderIDProofed(practice.Context, provider.PersonUid));
+            Assert.Contains(new MessageFactory(practice.Context).Find("MessageTypeUid = {0}", SystemGuid.EPCSSignatureRightsMessageType),
+                m => ((Message_EPCS_Signature_Rights)m).MessageDataXML.CurrentState == MessageEpcsSignatureRightsData.EpcsSignatureRightsLifeCycleStates.INVITED);
             Assert.False(EPCSGold.IsProviderEPCSGold(practice.Context, provider.PersonUid));
 
             Practice.Post(gold.LogicalAccessControl(practice.Admin, entry, entry.NPI, true));
