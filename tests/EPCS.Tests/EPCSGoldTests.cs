@@ -212,5 +212,35 @@ namespace EPCS.Tests
             TransmissionData error = Assert.Single(new Neo.Core.FetchSpecification<TransmissionData>(check) { Qualifier = answer.Qualifer }.GetObjects());
             Assert.Contains("<Error>", System.Text.Encoding.UTF8.GetString(System.Convert.FromBase64String(XElement.Parse(error.RawMessage).Element("ParsedContent").Value)));
         }
+    
+
+        [Fact]
+        public void AnEPCSGoldProviderApprovesAnotherWhoThenLaunchesSigningForAPatient()
+        {
+            EPCSGold gold = practice.Gold();
+            Provider first = practice.AddProvider("Flo", "First", "1818181815", "AF1818185");
+            practice.MakeGold(gold, first);
+            UserPRM approver = first.Person.UserPRMPerson;
+            Provider second = practice.AddProvider("Seb", "Second", "1919191913", "AS1919193");
+            ProviderDirectory entry = Practice.Directory(second);
+            Assert.False(EPCSGold.CanEnableEPCSGold(practice.Admin, second.PersonUid));
+            Assert.True(EPCSGold.CanEnableEPCSGold(approver, second.PersonUid));
+
+            gold.InvitePrescriber(approver, entry, Practice.Email(second));
+            gold.GetPrescriberStatus(practice.Context, second.PersonUid, true);
+            Practice.Post(gold.POBLogin(second.Person.UserPRMPerson, entry, true), entry.NPI);
+            Practice.Post(gold.LogicalAccessControl(approver, null, entry.NPI, true));
+            Assert.Equal("ENROLLED", gold.GetPrescriberStatus(practice.Context, second.PersonUid)[entry.NPI]);
+            practice.Context.SaveChanges();
+            Assert.True(EPCSGold.CanRevokeEPCSGold(approver, second.PersonUid));
+
+            string order = "ORDER-" + System.Guid.NewGuid().ToString("N");
+            RelVisitMedication rvm = practice.AddGoldPrescription(second, order);
+            EpcsUIResponse launch = gold.UILaunchSigningRequest(second.Person.UserPRMPerson, entry, rvm.Visit.Patient, true);
+
+            Assert.StartsWith("data:text/html;base64,", EPCSGold.GenerateBase64SigningUrl(launch));
+            Assert.Equal(new[] { "RXRECEIVED" }, EngineFixture.Engine.Vendor.PrescriptionLabels(order));
+            Assert.Equal(SystemGuid.eRxEPCSGold1AwaitUid, rvm.eRxStatusUid);
+        }
     }
 }
