@@ -27,21 +27,11 @@ namespace Neo.Core
         {
         }
 
-        /// <summary>Sorts by the named column or property; nulls first.</summary>
+        /// <summary>Sorts entities by the named column; nulls first.</summary>
         public void Sort(string propertyName, SortDirection direction)
         {
             int sign = direction == SortDirection.Descending ? -1 : 1;
-            Sort((a, b) => sign * Qualifier.Compare(Value(a, propertyName), Value(b, propertyName)));
-        }
-
-        private static object Value(T item, string propertyName)
-        {
-            EntityObject entity = item as EntityObject;
-            if (entity != null)
-            {
-                return entity.GetPathValue(propertyName);
-            }
-            return typeof(T).GetProperty(propertyName).GetValue(item, null);
+            Sort((a, b) => sign * Qualifier.Compare(((EntityObject)(object)a).GetPathValue(propertyName), ((EntityObject)(object)b).GetPathValue(propertyName)));
         }
     }
 }

@@ -17,13 +17,9 @@ namespace Neo.Core
         /// <summary>The most rows to return; 0 for all.</summary>
         public int FetchLimit { get; set; }
 
-        /// <summary>The matching rows; with refresh, cached rows of T without pending changes are read again.</summary>
+        /// <summary>The matching rows. The flag is accepted for the callers that pass it; the store has nothing it changes.</summary>
         public IEntityObjectList<T> GetObjects(bool refresh = false)
         {
-            if (refresh)
-            {
-                context.Unload(typeof(T), 0);
-            }
             var rows = new EntityFactory<T>(context).All().Where(e => Qualifier == null || Qualifier.Matches(e));
             return new EntityObjectList<T>(FetchLimit > 0 ? rows.Take(FetchLimit) : rows);
         }
