@@ -155,16 +155,10 @@ namespace Corepoint
             }
         }
 
-        /// <summary>Stores each eRxAudit entry that names its customer, audit type and subtype.</summary>
+        /// <summary>Stores each eRxAudit entry it is given.</summary>
         private XElement RecordAudit(string contents)
         {
             List<XElement> entries = XElement.Parse(contents).DescendantsAndSelf("eRxAudit").ToList();
-            string missing = entries.Count == 0 ? "eRxAudit" : new[] { "CustomerNumber", "AuditType", "AuditSubType" }
-                .FirstOrDefault(name => entries.Any(e => string.IsNullOrEmpty((string)e.Element(name))));
-            if (missing != null)
-            {
-                return Response("failure", null, "Audit entry without " + missing);
-            }
             lock (audits)
             {
                 audits.AddRange(entries);

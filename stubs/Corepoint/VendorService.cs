@@ -1,6 +1,6 @@
 // Stand-in for the EPCS vendor's web service and UI (eRxCaldeTro-WS and eRxCaldeTro-UI), answered from the
 // state it keeps: organisations, prescribers with their status and DEA grants, a drug schedule table by NDC and
-// prescriptions with their status labels (RXRECEIVED until the prescriber signs them). The UI launches answer a page of this stand-in; posting that page
+// prescriptions with their status labels (none until the prescriber signs them). The UI launches answer a page of this stand-in; posting that page
 // completes the step a person does at the vendor.
 using System;
 using System.Collections.Generic;
@@ -59,28 +59,6 @@ namespace Corepoint
             }
         }
 
-        /// <summary>The status of a prescriber at the vendor; null for an NPI it does not know.</summary>
-        public string PrescriberStatus(string npi)
-        {
-            lock (state)
-            {
-                return prescribers.ContainsKey(npi) ? prescribers[npi].Status : null;
-            }
-        }
-
-        /// <summary>Withdraws a prescriber's enrolment, as the vendor's staff do: DISABLED, every grant inactive.</summary>
-        public void DisablePrescriber(string npi)
-        {
-            lock (state)
-            {
-                prescribers[npi].Status = "DISABLED";
-                foreach (string dea in prescribers[npi].Grants.Keys.ToList())
-                {
-                    prescribers[npi].Grants[dea] = "INACTIVE";
-                }
-            }
-        }
-
         /// <summary>The status labels a prescription has gone through.</summary>
         public List<string> PrescriptionLabels(string sourcePrescriptionId)
         {
@@ -134,7 +112,7 @@ namespace Corepoint
                 sessions[id] = session;
                 foreach (string prescription in session.Prescriptions ?? new string[0])
                 {
-                    prescriptions[prescription] = new List<StatusLabel> { StatusLabel.RXRECEIVED };
+                    prescriptions[prescription] = new List<StatusLabel>();
                 }
             }
             return Write(new EpcsUIResponse
@@ -157,14 +135,16 @@ namespace Corepoint
                 if (form == null)
                 {
                     string npiField = session.Step == "Identity proofing" ? "<label>NPI <input name=\"npi\"/></label>" : string.Empty;
-                    return Html(session.Step, "<form method=\"post\"><input type=\"hidden\" name=\"SessionId\" value=\"" + id + "\"/>" + npiField
-                        + "<button type=\"submit\">Complete</button></form>");
+                    string buttons = session.Step == "Logical access approval"
+                        ? "<button type=\"submit\" name=\"action\" value=\"approve\">Approve</button><button type=\"submit\" name=\"action\" value=\"revoke\">Revoke</button>"
+                        : "<button type=\"submit\">Complete</button>";
+                    return Html(session.Step, "<form method=\"post\"><input type=\"hidden\" name=\"SessionId\" value=\"" + id + "\"/>" + npiField + buttons + "</form>");
                 }
-                return Html(session.Step, WebUtility.HtmlEncode(Complete(session, FormValue(form, "npi"))));
+                return Html(session.Step, WebUtility.HtmlEncode(Complete(session, FormValue(form, "npi"), FormValue(form, "action"))));
             }
         }
 
-        private string Complete(UiSession session, string npi)
+        private string Complete(UiSession session, string npi, string action)
         {
             if (session.Step == "Identity proofing")
             {
@@ -174,6 +154,19 @@ namespace Corepoint
                 }
                 prescribers[npi].Status = "IDPVERIFIED";
                 return "Identity of NPI " + npi + " verified.";
+            }
+            if (session.Step == "Logical access approval" && action == "revoke")
+            {
+                var revoked = prescribers.Where(p => p.Value.Status == "ENROLLED" && (session.Npis == null || session.Npis.Contains(p.Key))).ToList();
+                foreach (var prescriber in revoked)
+                {
+                    prescriber.Value.Status = "DISABLED";
+                    foreach (string dea in prescriber.Value.Grants.Keys.ToList())
+                    {
+                        prescriber.Value.Grants[dea] = "INACTIVE";
+                    }
+                }
+                return "Revoked: " + string.Join(", ", revoked.Select(p => p.Key)) + ".";
             }
             if (session.Step == "Logical access approval")
             {
@@ -194,7 +187,7 @@ namespace Corepoint
             }
             foreach (string prescription in session.Prescriptions)
             {
-                prescriptions[prescription] = new List<StatusLabel> { StatusLabel.RXSIGNED, StatusLabel.RXINQUEUE, StatusLabel.RXTRANSMITTED, StatusLabel.RXDELIVEREDTOPHARMACY };
+                prescriptions[prescription] = new List<StatusLabel> { StatusLabel.RXSIGNED, StatusLabel.RXINQUEUE, StatusLabel.RXTRANSMITTED };
             }
             return "Signed and sent: " + string.Join(", ", session.Prescriptions) + ".";
         }

@@ -1,6 +1,6 @@
 // Stand-in for the Neo object-relational mapper: the unit of work. It caches the entities it has read or
 // created and writes inserts, updates and deletes to the store on SaveChanges; until then no other context
-// sees them.
+// sees them. A cached entity with no pending change is read again from the store when it is found or fetched.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -100,11 +100,11 @@ namespace Neo.Core
             }
         }
 
-        /// <summary>The row with that key: the cached entity, else the stored row read into a new one.</summary>
+        /// <summary>The row with that key: the cached entity while it has pending changes, else the stored row read into it or a new one.</summary>
         internal T Find<T>(string table, Guid key, Func<Dictionary<string, object>, T> instantiate) where T : EntityObject
         {
             EntityObject entity;
-            if (cache.TryGetValue(CacheKey(table, key), out entity) && !(IsUnloaded(table) && entity.IsCreated))
+            if (cache.TryGetValue(CacheKey(table, key), out entity) && pending.Contains(entity) && !(IsUnloaded(table) && entity.IsCreated))
             {
                 return entity.IsDeleted ? null : entity as T;
             }
@@ -145,11 +145,15 @@ namespace Neo.Core
             {
                 entity = instantiate(row);
                 entity.Context = this;
-                foreach (var column in row)
-                {
-                    entity.Values[column.Key] = column.Value;
-                }
                 cache[CacheKey(table, key)] = entity;
+            }
+            else if (pending.Contains(entity))
+            {
+                return entity;
+            }
+            foreach (var column in row)
+            {
+                entity.Values[column.Key] = column.Value;
             }
             return entity;
         }

@@ -79,7 +79,7 @@ namespace EPCS.Tests
             Assert.True(EPCSGold.IsEPCSGoldEnabled(entry));
             Assert.Equal(new[] { entry.NPI }, EPCSGold.GetProviderNPIList(practice.Context, provider.PersonUid, false));
 
-            EngineFixture.Engine.Vendor.DisablePrescriber(entry.NPI);
+            Assert.Contains("Revoked: " + entry.NPI, Practice.Post(gold.LogicalAccessControl(practice.Admin, entry, entry.NPI, true), action: "revoke"));
             Assert.Equal("DISABLED", gold.GetPrescriberStatus(practice.Context)[entry.NPI]);
 
             Assert.False(EPCSGold.IsProviderEPCSGold(practice.Context, provider.PersonUid));

@@ -32,7 +32,7 @@ namespace EPCS.Tests
             ListProductParameter stored = new ListProductParameterFactory(practice.Context).FindObject(new System.Guid("3E15CBA0-DA47-46F2-A8C7-3E2DF1F715C4"));
             stored.StringValue = null;
             practice.Context.SaveChanges();
-            gold.SetOrganization(practice.Database.GetObjectContext("again"));
+            Assert.Equal(key, gold.SetOrganization(practice.Context));
             Assert.Equal(key, EPCSGold.GetOrganization(practice.Database.GetObjectContext("check")));
             Assert.Contains(new TransmissionOutboundFactory(practice.Context).Find("Description = {0}", "EPCSGold: WSSetUpOrganizationStatus"), t => t.RawMessage.Contains("302"));
         }
@@ -59,7 +59,7 @@ namespace EPCS.Tests
                 m => ((Message_EPCS_Signature_Rights)m).MessageDataXML.CurrentState == MessageEpcsSignatureRightsData.EpcsSignatureRightsLifeCycleStates.INVITED);
             Assert.False(EPCSGold.IsProviderEPCSGold(practice.Context, provider.PersonUid));
 
-            Practice.Post(gold.LogicalAccessControl(practice.Admin, entry, entry.NPI, true));
+            Practice.Post(gold.LogicalAccessControl(practice.Admin, entry, entry.NPI, true), action: "approve");
             Assert.Equal("ENROLLED", gold.GetPrescriberStatus(practice.Context, provider.PersonUid)[entry.NPI]);
             practice.Context.SaveChanges();
 
@@ -77,12 +77,19 @@ namespace EPCS.Tests
             EPCSGold gold = practice.Gold();
             Provider provider = practice.AddProvider("Sid", "Signer", "8888888881", "AS8888880");
             ProviderDirectory entry = practice.MakeGold(gold, provider);
-            RelVisitMedication rvm = practice.AddGoldPrescription(provider, "ORDER-" + System.Guid.NewGuid().ToString("N"));
+            string order = "ORDER-" + System.Guid.NewGuid().ToString("N");
+            RelVisitMedication rvm = practice.AddGoldPrescription(provider, order);
 
             EpcsUIResponse launch = gold.UILaunchSigningRequest(provider.Person.UserPRMPerson, entry, rvm.Visit, true);
             Assert.Equal(SystemGuid.eRxEPCSGold1AwaitUid, rvm.eRxStatusUid);
             Assert.Contains("action='" + launch.URL + "'", EPCSGold.GeneratePostHTML(launch));
+            gold.GetPrescriptionStatus(rvm.Visit);
+            Assert.Equal(SystemGuid.eRxEPCSGold1AwaitUid, rvm.eRxStatusUid);
             Practice.Post(launch);
+            gold.GetPrescriptionStatus(rvm.Visit);
+            Assert.Equal(SystemGuid.eRxEPCSGold4TransmittedUid, rvm.eRxStatusUid);
+            TransmissionOutbound outbound = new TransmissionOutboundFactory(practice.Context).FindObject(rvm.eRxRequest.TransmissionInfo.OrderUid);
+            EPCSGold.UpdatePrescriptionStatus(practice.Server, Inbound(Script("Status", order, "Corner Pharmacy"), outbound), outbound, rvm.RelVisitMedicationUid);
             gold.GetPrescriptionStatus(rvm.Visit);
 
             Assert.Equal(SystemGuid.eRxSentSuccessfulStatusUid, rvm.eRxStatusUid);
@@ -171,9 +178,9 @@ namespace EPCS.Tests
             outbound.Status = TransmissionOutbound.Statuss.InProcess;
 
             Assert.Null(EPCSGold.UpdatePrescriptionStatus(practice.Server, Inbound(Script("Status", order, "EPCSGold"), outbound), outbound, rvm.RelVisitMedicationUid));
-            Assert.Equal(new[] { "RXRECEIVED" }, EngineFixture.Engine.Vendor.PrescriptionLabels(order));
+            Assert.Empty(EngineFixture.Engine.Vendor.PrescriptionLabels(order));
             Assert.NotNull(EPCSGold.UpdatePrescriptionStatus(practice.Server, Inbound(Script("Status", order, "Corner Pharmacy"), outbound), outbound, rvm.RelVisitMedicationUid));
-            Assert.Equal(new[] { "RXRECEIVED", "RXDELIVEREDTOPHARMACY" }, EngineFixture.Engine.Vendor.PrescriptionLabels(order));
+            Assert.Equal(new[] { "RXDELIVEREDTOPHARMACY" }, EngineFixture.Engine.Vendor.PrescriptionLabels(order));
 
             EPCSGold.InsertAuditQueued(practice.Database, Inbound(Script("Verify", order, "Corner Pharmacy"), outbound));
 
@@ -229,7 +236,7 @@ namespace EPCS.Tests
             gold.InvitePrescriber(approver, entry, Practice.Email(second));
             gold.GetPrescriberStatus(practice.Context, second.PersonUid, true);
             Practice.Post(gold.POBLogin(second.Person.UserPRMPerson, entry, true), entry.NPI);
-            Practice.Post(gold.LogicalAccessControl(approver, null, entry.NPI, true));
+            Practice.Post(gold.LogicalAccessControl(approver, null, entry.NPI, true), action: "approve");
             Assert.Equal("ENROLLED", gold.GetPrescriberStatus(practice.Context, second.PersonUid)[entry.NPI]);
             practice.Context.SaveChanges();
             Assert.True(EPCSGold.CanRevokeEPCSGold(approver, second.PersonUid));
@@ -239,7 +246,7 @@ namespace EPCS.Tests
             EpcsUIResponse launch = gold.UILaunchSigningRequest(second.Person.UserPRMPerson, entry, rvm.Visit.Patient, true);
 
             Assert.StartsWith("data:text/html;base64,", EPCSGold.GenerateBase64SigningUrl(launch));
-            Assert.Equal(new[] { "RXRECEIVED" }, EngineFixture.Engine.Vendor.PrescriptionLabels(order));
+            Assert.Empty(EngineFixture.Engine.Vendor.PrescriptionLabels(order));
             Assert.Equal(SystemGuid.eRxEPCSGold1AwaitUid, rvm.eRxStatusUid);
         }
     }

@@ -52,6 +52,16 @@ namespace EPCS.Tests
         }
 
         [Fact]
+        public void RefusesToSignWhenNothingIsMarkedReady()
+        {
+            RelVisitMedication rvm = practice.AddPrescription(provider, "2", 0);
+            EPCSNetMedication signing = practice.Medication(provider, rvm);
+            signing.ClickCheckBoxMarkReadyEPCS(rvm.RelVisitMedicationUid.ToString(), false);
+
+            Assert.Equal("No medications marked ready to prescribe", Assert.Throws<EPCSNetSignatureException>(() => signing.Sign()).Message);
+        }
+
+        [Fact]
         public void MovedOrDroppedNotesChangeTheSignedTextSoTheRecordNoLongerMatches()
         {
             RelVisitMedication moved = practice.AddPrescription(provider, "2", 0);

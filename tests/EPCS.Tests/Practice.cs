@@ -114,7 +114,7 @@ namespace EPCS.Tests
             Context.SaveChanges();
             Post(gold.POBLogin(provider.Person.UserPRMPerson, entry, true), entry.NPI);
             gold.GetPrescriberStatus(Context, provider.PersonUid);
-            Post(gold.LogicalAccessControl(Admin, entry, entry.NPI, true));
+            Post(gold.LogicalAccessControl(Admin, entry, entry.NPI, true), action: "approve");
             gold.GetPrescriberStatus(Context, provider.PersonUid);
             Context.SaveChanges();
             return entry;
@@ -148,13 +148,17 @@ namespace EPCS.Tests
             return ProviderDirectory.GetProviderDirectory(provider, ServiceSite);
         }
 
-        /// <summary>Completes the person's step on the vendor's page, as its form would post it.</summary>
-        public static string Post(EpcsUIResponse launch, string npi = null)
+        /// <summary>Completes the person's step on the vendor's page, as its form would post it with the button of the action given.</summary>
+        public static string Post(EpcsUIResponse launch, string npi = null, string action = null)
         {
             string form = string.Join("&", launch.FormVariables.Select(v => v.Name + "=" + Uri.EscapeDataString(v.Value)));
             if (npi != null)
             {
                 form += "&npi=" + npi;
+            }
+            if (action != null)
+            {
+                form += "&action=" + action;
             }
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(launch.URL);
             request.Method = "POST";
