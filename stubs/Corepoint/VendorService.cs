@@ -155,31 +155,19 @@ namespace Corepoint
                 prescribers[npi].Status = "IDPVERIFIED";
                 return "Identity of NPI " + npi + " verified.";
             }
-            if (session.Step == "Logical access approval" && action == "revoke")
-            {
-                var revoked = prescribers.Where(p => p.Value.Status == "ENROLLED" && (session.Npis == null || session.Npis.Contains(p.Key))).ToList();
-                foreach (var prescriber in revoked)
-                {
-                    prescriber.Value.Status = "DISABLED";
-                    foreach (string dea in prescriber.Value.Grants.Keys.ToList())
-                    {
-                        prescriber.Value.Grants[dea] = "INACTIVE";
-                    }
-                }
-                return "Revoked: " + string.Join(", ", revoked.Select(p => p.Key)) + ".";
-            }
             if (session.Step == "Logical access approval")
             {
-                var approved = prescribers.Where(p => p.Value.Status == "IDPVERIFIED" && (session.Npis == null || session.Npis.Contains(p.Key))).ToList();
-                foreach (var prescriber in approved)
+                bool revoke = action == "revoke";
+                var chosen = prescribers.Where(p => p.Value.Status == (revoke ? "ENROLLED" : "IDPVERIFIED") && (session.Npis == null || session.Npis.Contains(p.Key))).ToList();
+                foreach (var prescriber in chosen)
                 {
-                    prescriber.Value.Status = "ENROLLED";
+                    prescriber.Value.Status = revoke ? "DISABLED" : "ENROLLED";
                     foreach (string dea in prescriber.Value.Grants.Keys.ToList())
                     {
-                        prescriber.Value.Grants[dea] = "ACTIVE";
+                        prescriber.Value.Grants[dea] = revoke ? "INACTIVE" : "ACTIVE";
                     }
                 }
-                return "Approved: " + string.Join(", ", approved.Select(p => p.Key)) + ".";
+                return (revoke ? "Revoked: " : "Approved: ") + string.Join(", ", chosen.Select(p => p.Key)) + ".";
             }
             if (!prescribers.ContainsKey(session.PrescriberNpi ?? string.Empty) || prescribers[session.PrescriberNpi].Status != "ENROLLED")
             {
