@@ -9,9 +9,7 @@ namespace System.DirectoryServices.AccountManagement
 {
     public enum ContextType
     {
-        Machine,
-        Domain,
-        ApplicationDirectory
+        Domain
     }
 
     [Flags]

@@ -8,7 +8,6 @@ namespace Neo.Core
     {
         Ascending = 0,
         Descending = 1,
-        ASC = Ascending,
         DESC = Descending
     }
 

@@ -13,7 +13,7 @@ namespace Neo.Core
     public class Qualifier
     {
         private static readonly Regex Token = new Regex(
-            @"\G\s*(?:\{(?<arg>\d+)\}|'(?<str>(?:[^']|'')*)'|(?<op>!=|<>|>=|<=|=|<|>)|(?<num>-?\d+(?:\.\d+)?)|(?<word>[A-Za-z_][\w.]*))");
+            @"\G\s*(?:\{(?<arg>\d+)\}|'(?<str>(?:[^']|'')*)'|(?<op>!=|=)|(?<num>\d+)|(?<word>[A-Za-z_][\w.]*))");
 
         internal readonly List<Condition> Conditions = new List<Condition>();
 
@@ -61,7 +61,7 @@ namespace Neo.Core
                 }
                 else if (value.Groups["num"].Success)
                 {
-                    operand = decimal.Parse(value.Groups["num"].Value, CultureInfo.InvariantCulture);
+                    operand = int.Parse(value.Groups["num"].Value);
                 }
                 else if (value.Groups["word"].Value.Equals("NULL", StringComparison.OrdinalIgnoreCase))
                 {
@@ -78,7 +78,7 @@ namespace Neo.Core
 
         internal void Add(string path, string op, object[] values)
         {
-            Conditions.Add(new Condition { Path = path, Operator = op == "<>" ? "!=" : op, Values = values });
+            Conditions.Add(new Condition { Path = path, Operator = op, Values = values });
         }
 
         public bool Matches(EntityObject entity)
@@ -98,9 +98,7 @@ namespace Neo.Core
             {
                 case "=": return order == 0;
                 case "!=": return order != 0;
-                case "<": return order < 0;
                 case "<=": return order <= 0;
-                case ">": return order > 0;
                 default: return order >= 0;
             }
         }

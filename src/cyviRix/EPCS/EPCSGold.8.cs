@@ -6,7 +6,6 @@ using System.Xml.Linq;
 
 using log4net;
 
-
 using cyviRix.Prm.BusinessObject;
 
 using Neo.Core;

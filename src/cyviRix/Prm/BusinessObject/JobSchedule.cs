@@ -12,12 +12,6 @@ namespace cyviRix.Prm.BusinessObject
         {
         }
 
-        public Guid JobScheduleUid
-        {
-            get { return GetValue<Guid>("JobScheduleUid"); }
-            set { SetValue("JobScheduleUid", value); }
-        }
-
         public Guid JobScheduleTimeBaseUid
         {
             get { return GetValue<Guid>("JobScheduleTimeBaseUid"); }

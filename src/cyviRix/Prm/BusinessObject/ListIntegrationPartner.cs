@@ -1,4 +1,3 @@
-using System;
 using Neo.Core;
 
 namespace cyviRix.Prm.BusinessObject
@@ -10,12 +9,6 @@ namespace cyviRix.Prm.BusinessObject
     {
         public ListIntegrationPartner() : base("ListIntegrationPartner", "ListIntegrationPartnerUid")
         {
-        }
-
-        public Guid ListIntegrationPartnerUid
-        {
-            get { return GetValue<Guid>("ListIntegrationPartnerUid"); }
-            set { SetValue("ListIntegrationPartnerUid", value); }
         }
 
         public bool TestMode

@@ -12,12 +12,6 @@ namespace cyviRix.Prm.BusinessObject
         {
         }
 
-        public Guid ListProductParameterUid
-        {
-            get { return GetValue<Guid>("ListProductParameterUid"); }
-            set { SetValue("ListProductParameterUid", value); }
-        }
-
         public string ParameterName
         {
             get { return GetValue<string>("ParameterName"); }

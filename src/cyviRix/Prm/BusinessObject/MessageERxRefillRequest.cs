@@ -12,12 +12,6 @@ namespace cyviRix.Prm.BusinessObject
         {
         }
 
-        public Guid MessageERxRefillRequestUid
-        {
-            get { return GetValue<Guid>("MessageERxRefillRequestUid"); }
-            set { SetValue("MessageERxRefillRequestUid", value); }
-        }
-
         public Guid RelVisitMedicationUid
         {
             get { return GetValue<Guid>("RelVisitMedicationUid"); }

@@ -12,12 +12,6 @@ namespace cyviRix.Prm.BusinessObject
         {
         }
 
-        public Guid MessageUserUid
-        {
-            get { return GetValue<Guid>("MessageUserUid"); }
-            set { SetValue("MessageUserUid", value); }
-        }
-
         public Guid MessageUid
         {
             get { return GetValue<Guid>("MessageUid"); }

@@ -14,12 +14,6 @@ namespace cyviRix.Prm.BusinessObject
         {
         }
 
-        public Guid NameValuePairUid
-        {
-            get { return GetValue<Guid>("NameValuePairUid"); }
-            set { SetValue("NameValuePairUid", value); }
-        }
-
         public string Name
         {
             get { return GetValue<string>("Name"); }

@@ -12,12 +12,6 @@ namespace cyviRix.Prm.BusinessObject
         {
         }
 
-        public Guid PracticeSettingsUid
-        {
-            get { return GetValue<Guid>("PracticeSettingsUid"); }
-            set { SetValue("PracticeSettingsUid", value); }
-        }
-
         public string Name
         {
             get { return GetValue<string>("Name"); }

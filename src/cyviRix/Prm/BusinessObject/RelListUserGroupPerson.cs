@@ -12,12 +12,6 @@ namespace cyviRix.Prm.BusinessObject
         {
         }
 
-        public Guid RelListUserGroupPersonUid
-        {
-            get { return GetValue<Guid>("RelListUserGroupPersonUid"); }
-            set { SetValue("RelListUserGroupPersonUid", value); }
-        }
-
         public Guid ListUserGroupUid
         {
             get { return GetValue<Guid>("ListUserGroupUid"); }

@@ -17,12 +17,6 @@ namespace cyviRix.Prm.BusinessObject
         {
         }
 
-        public Guid RelMedicationStateScheduledDrugNameUid
-        {
-            get { return GetValue<Guid>("RelMedicationStateScheduledDrugNameUid"); }
-            set { SetValue("RelMedicationStateScheduledDrugNameUid", value); }
-        }
-
         public Guid DrugNameUid
         {
             get { return GetValue<Guid>("DrugNameUid"); }

@@ -18,12 +18,6 @@ namespace cyviRix.Prm.BusinessObject
         {
         }
 
-        public Guid SIGDetailUid
-        {
-            get { return GetValue<Guid>("SIGDetailUid"); }
-            set { SetValue("SIGDetailUid", value); }
-        }
-
         public Guid MedicationSIGUid
         {
             get { return GetValue<Guid>("MedicationSIGUid"); }

@@ -1,4 +1,3 @@
-using System;
 using Neo.Core;
 
 namespace cyviRix.Prm.BusinessObject
@@ -10,12 +9,6 @@ namespace cyviRix.Prm.BusinessObject
     {
         public TransmissionConfiguration() : base("TransmissionConfiguration", "TransmissionConfigurationUid")
         {
-        }
-
-        public Guid TransmissionConfigurationUid
-        {
-            get { return GetValue<Guid>("TransmissionConfigurationUid"); }
-            set { SetValue("TransmissionConfigurationUid", value); }
         }
 
         public int MaxSendAttempts

@@ -1,4 +1,3 @@
-using System;
 using Neo.Core;
 
 namespace cyviRix.Prm.BusinessObject
@@ -10,12 +9,6 @@ namespace cyviRix.Prm.BusinessObject
     {
         public TransmissionData() : base("TransmissionData", "TransmissionDataUid")
         {
-        }
-
-        public Guid TransmissionDataUid
-        {
-            get { return GetValue<Guid>("TransmissionDataUid"); }
-            set { SetValue("TransmissionDataUid", value); }
         }
 
         public string RawMessage
