@@ -94,10 +94,6 @@ namespace Neo.Core
             int count;
             unloadedTables.TryGetValue(table, out count);
             unloadedTables[table] = count + change;
-            foreach (var item in cache.Where(c => c.Value.TableName == table && !pending.Contains(c.Value)).ToList())
-            {
-                cache.Remove(item.Key);
-            }
         }
 
         /// <summary>The row with that key: the cached entity while it has pending changes, else the stored row read into it or a new one.</summary>

@@ -1,5 +1,6 @@
-// Stand-in for the Neo object-relational mapper: a scope in which lookups of the given entity types read the
-// store again instead of the context's cached objects.
+// Stand-in for the Neo object-relational mapper: a scope in which lookups of the given entity types see only
+// the store: objects created in the context and not yet saved are left out (stored rows are read again, as by
+// every lookup).
 using System;
 
 namespace Neo.Core.Util
