@@ -21,23 +21,60 @@ namespace EPCS.Tests
             EPCSNetInbound.Audit(practice.Database, Transmission(rvm, rvm.MedicationSIG.Name), "Delivered", true);
             EPCSNetInbound.Audit(practice.Database, Transmission(rvm, "Altered drug"), "Delivered", true);
             EPCSNetInbound.Audit(practice.Database, Transmission(rvm, rvm.MedicationSIG.Name), "Rejected", false);
+            EPCSNetInbound.Audit(practice.Database, Transmission(rvm, rvm.MedicationSIG.Name, signed: false), "Delivered", true);
 
-            var entries = EngineFixture.Engine.Audits.Where(a => (string)a.Element("RelVisitMedicationUid") == rvm.RelVisitMedicationUid.ToString())
-                .Select(a => (string)a.Element("AuditSubType")).ToArray();
-            Assert.Equal(new[] { "Ready", "Signed", "Response", "FailResponse", "FailResponse" }, entries);
+            Assert.Equal(new[] { "Ready", "Signed", "Response", "FailResponse", "FailResponse", "FailResponse" }, AuditSubTypes(rvm));
         }
 
-        /// <summary>The outbound transmission of a signed prescription as the inbound answer carries it back.</summary>
-        private static string Transmission(RelVisitMedication rvm, string drugName)
+        [Fact]
+        public void ARefillAcceptIsCheckedAgainstTheRefillRequestItAnswers()
+        {
+            var practice = new Practice();
+            Provider provider = practice.AddProvider("Rae", "Refill", "6666666673", "AR6666664");
+            practice.EnableEPCS(provider);
+            RelVisitMedication rvm = practice.AddPrescription(provider, "3", 1);
+            rvm.eRxRefillAccept = true;
+            MessageERxRefillRequest request = practice.Context.CreateObject<MessageERxRefillRequest>();
+            request.RelVisitMedicationUid = rvm.RelVisitMedicationUid;
+            XNamespace x = "http://www.ncpdp.org/schema/SCRIPT";
+            XElement address = new XElement(x + "Address", new XElement(x + "AddressLine1", "9 Elm St"), new XElement(x + "City", "Springfield"),
+                new XElement(x + "State", "IL"), new XElement(x + "ZipCode", "62704"));
+            request.MessageXML = new XElement(x + "Message", new XElement(x + "Body", new XElement(x + "RefillRequest",
+                new XElement(x + "Prescriber", new XElement(x + "Name", new XElement(x + "LastName", "Refill"), new XElement(x + "FirstName", "Rae")), address),
+                new XElement(x + "Patient", new XElement(x + "Name", new XElement(x + "LastName", "Patient"), new XElement(x + "FirstName", "Pat")), address),
+                new XElement(x + "MedicationPrescribed", new XElement(x + "DrugDescription", rvm.MedicationSIG.Name),
+                    new XElement(x + "Quantity", new XElement(x + "Value", "30")), new XElement(x + "Directions", "1 tablet at bedtime")))))
+                .ToString();
+            practice.Context.SaveChanges();
+            practice.Medication(provider, rvm).Sign();
+
+            EPCSNetInbound.Audit(practice.Database, Transmission(rvm, rvm.MedicationSIG.Name, refillMessage: request.MessageXML), "Delivered", true);
+
+            Assert.Equal(new[] { "Ready", "Signed", "Response" }, AuditSubTypes(rvm));
+        }
+
+        private static string[] AuditSubTypes(RelVisitMedication rvm)
+        {
+            return EngineFixture.Engine.Audits.Where(a => (string)a.Element("RelVisitMedicationUid") == rvm.RelVisitMedicationUid.ToString())
+                .Select(a => (string)a.Element("AuditSubType")).ToArray();
+        }
+
+        /// <summary>
+        /// The outbound transmission of a prescription as the inbound answer carries it back, with its signature or
+        /// without, and with the refill request it accepts.
+        /// </summary>
+        private static string Transmission(RelVisitMedication rvm, string drugName, bool signed = true, string refillMessage = null)
         {
             XElement signature = XElement.Parse(rvm.DigitalSignatureXML);
             MedicationSIG sig = rvm.MedicationSIG;
             ProviderDirectory entry = ProviderDirectory.GetProviderDirectory(sig.Provider, rvm.Visit.ServiceSiteUid);
             Person patient = rvm.Visit.Patient.Person;
             return new XElement("eRxOutbound",
-                new XAttribute("DigitalSignatureDigestValue", (string)signature.Element("DigestValue")),
-                new XAttribute("DigitalSignatureSignatureValue", (string)signature.Element("SignatureValue")),
-                new XAttribute("DigitalSignatureX509Data", (string)signature.Element("X509Data")),
+                signed ? new[] {
+                    new XAttribute("DigitalSignatureDigestValue", (string)signature.Element("DigestValue")),
+                    new XAttribute("DigitalSignatureSignatureValue", (string)signature.Element("SignatureValue")),
+                    new XAttribute("DigitalSignatureX509Data", (string)signature.Element("X509Data")) } : null,
+                refillMessage == null ? null : new XElement("MessageERxRefillRequest", new XAttribute("MessageXML", refillMessage)),
                 new XElement("RelVisitMedication",
                     new XAttribute("RelVisitMedicationUid", rvm.RelVisitMedicationUid),
                     new XAttribute("CustomerNumber", Practice.CustomerNumber),

@@ -95,7 +95,7 @@ namespace cyviRix.EPCS
     {
       //load and validate xml
       XDocument wXML = XDocument.Parse(TransmitXML);
-      _IsRefillAccept = false;
+      _IsRefillAccept = wXML.XPathSelectElement("//eRxOutbound/MessageERxRefillRequest") != null;
 
       XElement xMedicationSIG = wXML.XPathSelectElement("//RelVisitMedication/MedicationSIG") ?? wXML.XPathSelectElement("//eRxOutbound/MessageERxRefillRequest/RelVisitMedication/MedicationSIG");
 
@@ -263,7 +263,7 @@ namespace cyviRix.EPCS
     private bool VerifySignature()
     {
       if (string.IsNullOrEmpty(_Digest) && string.IsNullOrEmpty(_PublicKey) && string.IsNullOrEmpty(_Signature))
-        return true; //certification, not in prod
+        return false;
 
       if (string.IsNullOrEmpty(_Digest) || string.IsNullOrEmpty(_PublicKey) || string.IsNullOrEmpty(_Signature))
         return false;
