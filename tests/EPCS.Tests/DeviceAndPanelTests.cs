@@ -1,5 +1,6 @@
 using System.Configuration;
 using System.IO;
+using System.Text.RegularExpressions;
 using AppService.Core.Models.EPCS;
 using cyviRix.EPCS;
 using cyviRix.Prm.BusinessObject;
@@ -15,7 +16,7 @@ namespace EPCS.Tests
 
         public DeviceAndPanelTests()
         {
-            provider = practice.AddProvider("Dan", "Device", "4444444440", "AD4444442");
+            provider = practice.AddProvider("Dan", "O'Device", "4444444440", "AD4444442");
         }
 
         private EPCSNetProvider Enable(PinTypeEnum device)
@@ -56,7 +57,12 @@ namespace EPCS.Tests
             var signing = new EPCSNetMedication(practice.Server, Practice.CustomerNumber, "site-1", PinTypeEnum.OTP, "nina", "CLINIC", "WS-2", nurse.PersonUid, list);
 
             Assert.False(signing.HasAnyAuthenticationInput);
-            Assert.Contains("value='Dan Device'", signing.GenerateSignatureHTML("epcs"));
+            string panel = signing.GenerateSignatureHTML("epcs");
+            Assert.Contains("value='Dan O&#39;Device'", panel);
+            foreach (Match device in Regex.Matches(panel, "getElementById\\(\"(\\w+Checkepcs)\"\\)"))
+            {
+                Assert.Contains("id='" + device.Groups[1].Value + "'", panel);
+            }
             signing.EnterWindowsAuthenticationPassword("wrong");
             Assert.True(signing.HasAnyAuthenticationInput);
             Assert.False(signing.HasAllAuthenticationInput);

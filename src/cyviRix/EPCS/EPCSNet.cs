@@ -1799,7 +1799,7 @@ namespace cyviRix.EPCS
             html.Append($"<font color='white'>Provider: &nbsp;");
             html.Append($"</td>");
             html.Append($"<td nowrap class='std' align='left'>");
-            html.Append($"<input type='text' id='signerName{EPCSNetPropertyName}' name='signerName{EPCSNetPropertyName}' readonly style='background-color:#C1C1C1' value='{_signerFirstName} {_signerLastName}' title='{_signerFirstName} {_signerLastName}' size='33' />");
+            html.Append($"<input type='text' id='signerName{EPCSNetPropertyName}' name='signerName{EPCSNetPropertyName}' readonly style='background-color:#C1C1C1' value='{System.Net.WebUtility.HtmlEncode(_signerFirstName + " " + _signerLastName)}' title='{System.Net.WebUtility.HtmlEncode(_signerFirstName + " " + _signerLastName)}' size='33' />");
             html.Append($"</td>");
             html.Append($"<td nowrap class='std' align='right'>");
             html.Append($"&nbsp; &nbsp;");
@@ -1885,8 +1885,8 @@ namespace cyviRix.EPCS
                 + $"this.style.visibility=\"hidden\";"
                 + $"this.style.display=\"none\";"
                 + $"document.getElementById(\"WindowsAuthenticationPassword{EPCSNetPropertyName}\").readOnly=true;"
-                + $"document.getElementById(\"usbCheck{EPCSNetPropertyName}\").disabled=false;"
-                + $"document.getElementById(\"hidCheck{EPCSNetPropertyName}\").disabled=false;"
+                + $"document.getElementById(\"{PinTypeEnum.USB}Check{EPCSNetPropertyName}\").disabled=false;"
+                + $"document.getElementById(\"{PinTypeEnum.HID}Check{EPCSNetPropertyName}\").disabled=false;"
                 + $"document.getElementById(\"devicePass{EPCSNetPropertyName}\").readOnly=false;"
                 + $"document.getElementById(\"deviceCode{EPCSNetPropertyName}\").readOnly=false;"
                 + $"document.getElementById(\"WindowsAuthenticationPassword{EPCSNetPropertyName}\").style.backgroundColor=0xC1C1C1;"
