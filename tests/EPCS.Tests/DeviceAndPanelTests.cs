@@ -29,7 +29,9 @@ namespace EPCS.Tests
         public void AUSBTokenThatIsNotConnectedIsAskedFor()
         {
             EPCSNetProvider enable = Enable(PinTypeEnum.USB);
+            Assert.False(enable.HasAnyAuthenticationInput);
             enable.EnterAuthenticationPassword("token-password");
+            Assert.True(enable.HasAnyAuthenticationInput);
 
             var error = Assert.Throws<EPCSNetSignatureException>(() => enable.Sign());
 

@@ -25,6 +25,21 @@ namespace EPCS.Tests
         }
 
         [Fact]
+        public void TheFirstVouchRefusesATargetWithoutADeviceUserName()
+        {
+            var practice = new Practice();
+            Provider provider = practice.AddProvider("Nell", "Noname", "1234567819", "AN7654320");
+            Practice.SignedWithOTP(new EPCSNetProvider(practice.Server, Practice.CustomerNumber, "site-1", PinTypeEnum.OTP, "frontdesk", "CLINIC", "WS-1",
+                provider.PersonUid, provider, Practice.Email(provider), provider.DEA)).Sign();
+            var vouch = new EPCSNetVouchUserPRM(practice.Server, Practice.CustomerNumber, "site-1", "admin", "CLINIC", "WS-1", practice.Admin.PersonUid,
+                practice.Admin, new ProviderEPCSFactory(practice.Context).FindObject(provider.PersonUid));
+            vouch.SetAuthenticationUser(string.Empty);
+
+            var error = Assert.Throws<EPCSNetSignatureException>(() => vouch.Sign());
+            Assert.EndsWith("Provider must have an Device Authentication User Name specified for the given SPI.", error.Message);
+        }
+
+        [Fact]
         public void AWrongOneTimeCodeIsRefusedAndAudited()
         {
             var practice = new Practice();

@@ -1,6 +1,7 @@
 using AppService.Core.Models.EPCS;
 using cyviRix.EPCS;
 using cyviRix.Prm.BusinessObject;
+using System.Xml.Linq;
 using Neo.Core;
 using Xunit;
 
@@ -45,12 +46,16 @@ namespace EPCS.Tests
             EngineFixture.Engine.Signing.AddAccount("sam.phone@clinic.example", Practice.Password, Practice.Code, true);
             var amend = new EPCSNetAmendProvider(practice.Server, Practice.CustomerNumber, "site-1", PinTypeEnum.HID, "frontdesk", "CLINIC", "WS-1",
                 AmendTypeEnum.Add, second.PersonUid, secondEPCS);
+            var unnamed = Assert.Throws<EPCSNetSignatureException>(() => amend.Sign());
+            Assert.StartsWith("Invalid request for signing amend EPCS", unnamed.Message);
             amend.AmendAuthenticationUserName = "sam.phone@clinic.example";
             var vouch = Practice.SignedWithOTP(new EPCSNetAmendVouchProvider(practice.Server, Practice.CustomerNumber, "site-1", PinTypeEnum.OTP, "frontdesk",
                 "CLINIC", "WS-1", AmendTypeEnum.Add, first.PersonUid, firstEPCS, secondEPCS));
             vouch.TargetAuthenticationUserName = "sam.phone@clinic.example";
 
-            amend.Finish(vouch.Sign(), amend.Sign());
+            XElement vouchSignature = vouch.Sign();
+            Assert.True(vouch.Finish(vouchSignature));
+            Assert.True(amend.Finish(vouchSignature, amend.Sign()));
             practice.Context.SaveChanges();
 
             ProviderEPCSInfo stored = EPCSNet.ProviderEPCSToInfo(Stored(second));

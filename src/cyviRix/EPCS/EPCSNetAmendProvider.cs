@@ -175,7 +175,7 @@ namespace cyviRix.EPCS
             }
             catch (Exception exc)
             {
-                AuditEntry(AuditLabel, AuditSubTypeEnum.Amend.ToString(), "Failure in writing Audit: " + exc.Message);
+                AuditEntry(AuditLabel, AuditSubTypeEnum.FailAmend.ToString(), "Failure in writing Audit: " + exc.Message);
 
                 throw exc;
             }
@@ -300,10 +300,9 @@ namespace cyviRix.EPCS
             try
             {
                 // Validate 
-                if (SignerProviderEPCSInfo.ProviderUid != _targetProviderEPCS.ProviderUid)
+                if (SignerProviderEPCSInfo.ProviderUid == _targetProviderEPCS.ProviderUid)
                 {
-                    // Validation runs only when signer and target differ. When they are the same
-                    // provider, signing goes ahead without these checks.
+                    // The constructor makes the signer the target, so validation always runs.
                     ValidateData(SignerProviderEPCSInfo);
                 }
 

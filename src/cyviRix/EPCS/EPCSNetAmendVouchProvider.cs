@@ -49,16 +49,15 @@ namespace cyviRix.EPCS
 
         
         /// <summary>
-        /// Writes the completion audit entry and returns false on success. Callers should not read
-        /// the result as success. If the audit write throws, a FailAmend entry is attempted and the
-        /// exception is rethrown.
+        /// Writes the completion audit entry and returns true. If the audit write throws, a
+        /// FailAmend entry is attempted and the exception is rethrown.
         /// </summary>
         public override bool Finish()
         {
             try
             {
                 AuditEntry(AuditLabel, EPCSNet.AuditSubTypeEnum.Amend.ToString(), "Amend By One Provider Completed");
-                return false;
+                return true;
             }
             catch (System.Exception e)
             {

@@ -96,7 +96,7 @@ namespace cyviRix.EPCS
         {
             get
             {
-                return ((_AuthenticationPassword != null) || !IsDeviceUSBWithCNG);
+                return ((_AuthenticationPassword != null) || IsDeviceUSBWithCNG);
             }
         }
 

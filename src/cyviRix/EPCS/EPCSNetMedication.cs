@@ -317,8 +317,7 @@ namespace cyviRix.EPCS
             catch (Exception e)
             {
                 base.AuditEntry(this.AuditLabel, EPCSNet.AuditSubTypeEnum.FailSign.ToString(), "Exception in attempting to mark ready/sign: " + EPCSNet.GetFullExceptionMessage(e));
-                // Rethrowing with "throw e" resets the stack trace to this method.
-                throw e;
+                throw;
             }
         }
 

@@ -177,6 +177,7 @@ namespace cyviRix.EPCS
                 // Validation runs inside the try, so a rejected request is audited as FailSign
                 // before it is rethrown.
                 ValidateData(SignerUserPRM);
+                ValidateData(_targetProviderEPCSInfo);
                 Dictionary<Guid, string> dictionaryUidToSignValues = new Dictionary<Guid, string>();
                 dictionaryUidToSignValues.Add(SignerUserPRM.PersonUid, SignerDataValue);
                 // Only one entry, keyed by the signer's Uid, is submitted, so only the first
