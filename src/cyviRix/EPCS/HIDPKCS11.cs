@@ -243,15 +243,15 @@ namespace cyviRix.EPCS
 
         /// <summary>
         /// Uses the two-call PKCS#11 pattern. The first call, with a null buffer, returns only the
-        /// count, and the second call fills an array of that size. Only slots with a token present
-        /// are listed. Zero slots yields an empty array, not an exception.
+        /// count, and the second call fills an array of that size. With present set, only slots
+        /// with a token are listed. Zero slots yields an empty array, not an exception.
         /// </summary>
         public static Slot[] GetSlotList(bool present)
         {
             List<Slot> result = new List<Slot>();
 
             uint count = 0;
-            int ret = C_GetSlotList(true, null, ref count);
+            int ret = C_GetSlotList(present, null, ref count);
             if (ret != CKR_OK)
             {
                 throw new EPCSNetSignatureException("GetSlotList HID USB failed: " + ret);
@@ -260,7 +260,7 @@ namespace cyviRix.EPCS
             if (count > 0)
             {
                 uint[] slotArray = new uint[count];
-                ret = C_GetSlotList(true, slotArray, ref count);
+                ret = C_GetSlotList(present, slotArray, ref count);
                 if (ret != CKR_OK)
                 {
                     throw new EPCSNetSignatureException("GetSlotList HID USB failed: " + ret);
@@ -309,12 +309,15 @@ namespace cyviRix.EPCS
                 CK_ATTRIBUTE[] attributes = new CK_ATTRIBUTE[t.Length];
                 for (int i = 0; i < t.Length; i++)
                 {
-                    int value = t[0].value is bool ? 1 : (int)t[0].value;
-                    attributes[i] = new CK_ATTRIBUTE((uint)t[i].type, new IntPtr(value), 1);
+                    int value = t[i].value is bool ? 1 : (int)t[i].value;
+                    // A CK_BBOOL is one byte and a CK_ULONG four; the template points at a copy of each.
+                    byte[] content = t[i].value is bool ? new byte[] { (byte)value } : BitConverter.GetBytes(value);
+                    attributes[i] = new CK_ATTRIBUTE((uint)t[i].type, UnmanagedMemory.Allocate(content.Length), (uint)content.Length);
+                    UnmanagedMemory.Write(attributes[i].value, content);
                 }
 
                 uint rv = 0;
-                if (C_FindObjectsInit(Id, attributes, 0) == CKR_OK)
+                if (C_FindObjectsInit(Id, attributes, (uint)attributes.Length) == CKR_OK)
                 {
                     uint[] objectId;
                     do
@@ -353,6 +356,10 @@ namespace cyviRix.EPCS
                     C_FindObjectsFinal(Id);
                 }
 
+                for (int i = 0; i < attributes.Length; i++)
+                {
+                    UnmanagedMemory.Free(ref attributes[i].value);
+                }
                 return res.ToArray();
             }
         }
