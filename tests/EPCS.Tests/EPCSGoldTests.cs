@@ -46,6 +46,7 @@ namespace EPCS.Tests
             entry.IsEPCSEnabled = false;
 
             Assert.Equal("Invite Status: INVITED", gold.InvitePrescriber(practice.Admin, entry, "gil@clinic.example"));
+            Assert.Equal(new[] { entry.NPI }, EPCSGold.GetProviderNPIList(practice.Context, provider.PersonUid, false));
             Assert.Equal("INVITED", gold.GetPrescriberStatus(practice.Context, provider.PersonUid, true)[entry.NPI]);
             gold.SetTargetMessage(entry, "gil@clinic.example", practice.Admin.PersonUid);
             practice.Context.SaveChanges();
@@ -94,11 +95,40 @@ namespace EPCS.Tests
 
             Assert.Equal(SystemGuid.eRxSentSuccessfulStatusUid, rvm.eRxStatusUid);
             Assert.Equal(RelVisitMedication.Statuss.Sent, rvm.Status);
-            var subTypes = EngineFixture.Engine.Audits.Where(a => (string)a.Element("RelVisitMedicationUid") == rvm.RelVisitMedicationUid.ToString())
-                .Select(a => (string)a.Element("AuditSubType")).ToArray();
-            Assert.Equal(new[] { "Signed", "Queued", "Send", "Response" }, subTypes);
+            var audits = EngineFixture.Engine.Audits.Where(a => (string)a.Element("RelVisitMedicationUid") == rvm.RelVisitMedicationUid.ToString()).ToArray();
+            Assert.Equal(new[] { "Signed", "Queued", "Send", "Response" }, audits.Select(a => (string)a.Element("AuditSubType")));
+            Assert.All(audits, a => Assert.Equal(rvm.MedicationSIG.WrittenDate, (string)XElement.Parse((string)a.Element("AuditData")).Element("Medication").Element("WrittenDate")));
         }
     
+
+        [Fact]
+        public void AnOrderThePharmacyReportsInErrorIsFailedOnce()
+        {
+            EPCSGold gold = practice.Gold();
+            Provider provider = practice.AddProvider("Erin", "Errant", "8888888899", "AE8888885");
+            ProviderDirectory entry = practice.MakeGold(gold, provider);
+            foreach (bool withControl in new[] { true, false })
+            {
+                string order = "ORDER-" + System.Guid.NewGuid().ToString("N");
+                RelVisitMedication rvm = practice.AddGoldPrescription(provider, order);
+                Practice.Post(gold.UILaunchSigningRequest(provider.Person.UserPRMPerson, entry, rvm.Visit, true));
+                gold.GetPrescriptionStatus(rvm.Visit);
+                TransmissionOutbound outbound = new TransmissionOutboundFactory(practice.Context).FindObject(rvm.eRxRequest.TransmissionInfo.OrderUid);
+                EPCSGold.UpdatePrescriptionStatus(practice.Server, Inbound(Script("Error", order, "Corner Pharmacy"), outbound), outbound, rvm.RelVisitMedicationUid);
+                if (!withControl)
+                {
+                    outbound.TransmissionControlXML = null;
+                }
+
+                gold.GetPrescriptionStatus(rvm.Visit);
+                gold.GetPrescriptionStatus(rvm.Visit);
+
+                Assert.Equal(withControl ? SystemGuid.eRxSentFailureStatusUid : SystemGuid.eRxEPCSGold5ErrorUid, rvm.eRxStatusUid);
+                Assert.False(rvm.eRxRequest.TransmissionInfo.Successful);
+                Assert.Equal(new[] { "Signed", "Queued", "Send", "FailSend" }, EngineFixture.Engine.Audits
+                    .Where(a => (string)a.Element("RelVisitMedicationUid") == rvm.RelVisitMedicationUid.ToString()).Select(a => (string)a.Element("AuditSubType")));
+            }
+        }
 
         /// <summary>A Schedule II prescription of the provider not yet prescribed, for an EPCS pharmacy on the network.</summary>
         private RelVisitMedication ReadyForDrugCheck(Provider provider, string ndc)
@@ -132,9 +162,12 @@ namespace EPCS.Tests
             EngineFixture.Engine.Vendor.AddDrug("00406055201", "2", "Oxycodone 5 mg tablet");
             RelVisitMedication known = ReadyForDrugCheck(provider, "00406055201");
             RelVisitMedication unknown = ReadyForDrugCheck(provider, "99999999999");
-            var both = new List<RelVisitMedication> { known, unknown };
+            RelVisitMedication undirected = ReadyForDrugCheck(provider, "99999999998");
+            undirected.MedicationSIG.FirstSIGDetail.DirectionEPrescribe = null;
+            var both = new List<RelVisitMedication> { known, unknown, undirected };
 
             Assert.True(gold.GetEPCSDrugCheckRequest(both));
+            Assert.Equal("99999999998", undirected.MedicationSIG.NDC);
 
             Assert.Equal("00406055201", unknown.MedicationSIG.NDC);
             ScheduleEPCS cached = Assert.Single(new ScheduleEPCSFactory(practice.Database.GetObjectContext("check")).Find("medid = {0}", known.MedicationSIG.FDB_MEDID));
@@ -245,7 +278,7 @@ namespace EPCS.Tests
             RelVisitMedication rvm = practice.AddGoldPrescription(second, order);
             EpcsUIResponse launch = gold.UILaunchSigningRequest(second.Person.UserPRMPerson, entry, rvm.Visit.Patient, true);
 
-            Assert.StartsWith("data:text/html;base64,", EPCSGold.GenerateBase64SigningUrl(launch));
+            Assert.StartsWith("data:text/html;charset=utf-8;base64,", EPCSGold.GenerateBase64SigningUrl(launch));
             Assert.Empty(EngineFixture.Engine.Vendor.PrescriptionLabels(order));
             Assert.Equal(SystemGuid.eRxEPCSGold1AwaitUid, rvm.eRxStatusUid);
         }

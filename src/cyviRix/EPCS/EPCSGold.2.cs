@@ -269,8 +269,8 @@ namespace cyviRix.EPCS
                 {
                     ProviderEPCSFactory providerEPCSFactory = new ProviderEPCSFactory(oc);
                     ProviderEPCS providerEPCS = providerEPCSFactory.FindObject(providerUid);
-                    // DigitalSignatureXML is parsed as is; empty or malformed XML throws here.
-                    XDocument DigSig = (providerEPCS != null) ? XDocument.Parse(providerEPCS.DigitalSignatureXML) : null;
+                    // Empty DigitalSignatureXML is read as an empty signature document; malformed XML throws here.
+                    XDocument DigSig = (providerEPCS != null) ? XDocument.Parse(string.IsNullOrEmpty(providerEPCS.DigitalSignatureXML) ? "<EnableEPCSSignature/>" : providerEPCS.DigitalSignatureXML) : null;
                     // Both flags are read before this update changes the XML, so they reflect the
                     // state from before this status arrived.
                     bool epcsGoldSetStart = IsProviderEPCSGold(providerEPCS, prescriberStatus.Npi);
@@ -344,8 +344,7 @@ namespace cyviRix.EPCS
                             break;
                         case CaldeTro.EpcsResponseEpcsResponseBodyWsInvitePrescriberResponsePrescriberStatusResponseStatus.IDPVERIFIED:
                             // Identity-proofed but not enrolled: save the status, then raise a
-                            // vouch request unless the provider was already marked proofed. Other
-                            // statuses are recorded in the XML but not written back here.
+                            // vouch request unless the provider was already marked proofed.
                             if (providerEPCS.DigitalSignatureXML != DigSig.ToString())
                             {
                                 providerEPCS.DigitalSignatureXML = DigSig.ToString();
@@ -356,6 +355,13 @@ namespace cyviRix.EPCS
                                 SetVouchMessage(oc, providerUid, prescriberStatus.Npi);
                             }
 
+                            break;
+                        default:
+                            // Every other status is saved as it came.
+                            if (providerEPCS.DigitalSignatureXML != DigSig.ToString())
+                            {
+                                providerEPCS.DigitalSignatureXML = DigSig.ToString();
+                            }
                             break;
                     }
                 }

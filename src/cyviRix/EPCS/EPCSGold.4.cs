@@ -75,7 +75,7 @@ namespace cyviRix.EPCS
                                 var sigDetail = rvm.MedicationSIG.FirstSIGDetail;
                                 if (!sigDetail.IsDBNullValue(SIGDetail.ColumnNames.Quantity) && RelVisitMedication.isQuantityNumeric(sigDetail.QuantityTrim, false)
                                     && (sigDetail.IsDBNullValue(SIGDetail.ColumnNames.Comment) || sigDetail.Comment.Length <= 210)
-                                    && sigDetail.DirectionEPrescribe.Length <= 1000 && !string.IsNullOrEmpty(sigDetail.DirectionEPrescribe)
+                                    && !string.IsNullOrEmpty(sigDetail.DirectionEPrescribe) && sigDetail.DirectionEPrescribe.Length <= 1000
                                     && !sigDetail.IsUserDefinedDrug)
                                 {
                                     // A schedule 2 SIG with an unknown refill count or any refills
@@ -232,7 +232,7 @@ namespace cyviRix.EPCS
                     EpcsRequest request = new EpcsRequest();
                     request.EpcsRequestHeader = new EpcsRequestEpcsRequestHeader()
                     {
-                        Date = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                        Date = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
                         SourceOrganizationId = GetOrganization(relVisitMedications[0].Context)
                     };
                     request.EpcsRequestBody = new EpcsRequestEpcsRequestBody()

@@ -88,7 +88,7 @@ namespace cyviRix.EPCS
                 {
                     EpcsRequestHeader = new EpcsRequestEpcsRequestHeader()
                     {
-                        Date = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                        Date = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
                         SourceOrganizationId = GetOrganization(rvm.Context)
                     },
                     EpcsRequestBody = new EpcsRequestEpcsRequestBody()
@@ -265,12 +265,12 @@ namespace cyviRix.EPCS
 
                         // The messages and audit entries are sent as Base64 encoded data
                         SSMessage = ((export.Item1.Contains("eRxMessageTypeUid=\"5151d647-729f-40f1-afe3-f0cdf31f12a7\""))
-                            ? $"[RxRenewal]{Convert.ToBase64String(System.Text.Encoding.Default.GetBytes(XDocument.Parse(export.Item1).ToString(SaveOptions.DisableFormatting)))}"
+                            ? $"[RxRenewal]{Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(XDocument.Parse(export.Item1).ToString(SaveOptions.DisableFormatting)))}"
                             : (export.Item1.Contains("eRxMessageTypeUid=\"1c03a342-4fde-4dde-99cf-28bae7d1fa1a\""))
-                                ? $"[RxChange]{Convert.ToBase64String(System.Text.Encoding.Default.GetBytes(XDocument.Parse(export.Item1).ToString(SaveOptions.DisableFormatting)))}"
-                                : $"[NewRx]{Convert.ToBase64String(System.Text.Encoding.Default.GetBytes(XDocument.Parse(export.Item1).ToString(SaveOptions.DisableFormatting)))}"
+                                ? $"[RxChange]{Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(XDocument.Parse(export.Item1).ToString(SaveOptions.DisableFormatting)))}"
+                                : $"[NewRx]{Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(XDocument.Parse(export.Item1).ToString(SaveOptions.DisableFormatting)))}"
                         ),
-                        AprimaeRxAudit = (export.Item2 == null) ? null : Convert.ToBase64String(System.Text.Encoding.Default.GetBytes(export.Item2.ToString(SaveOptions.DisableFormatting))),
+                        AprimaeRxAudit = (export.Item2 == null) ? null : Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(export.Item2.ToString(SaveOptions.DisableFormatting))),
                     }
                     );
             }
@@ -279,7 +279,7 @@ namespace cyviRix.EPCS
             {
                 EpcsRequestHeader = new EpcsRequestEpcsRequestHeader()
                 {
-                    Date = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                    Date = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
                     SourceOrganizationId = GetOrganization(user.Context)
                 },
                 EpcsRequestBody = new EpcsRequestEpcsRequestBody()

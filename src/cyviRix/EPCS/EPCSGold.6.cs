@@ -97,13 +97,11 @@ namespace cyviRix.EPCS
                 if (prescriptionList.Count() == 0)
                     return null;
 
-                // The header date is local time formatted with a literal trailing Z, so it is not
-                // converted to UTC.
                 var epcsRequest = new EpcsRequest()
                 {
                     EpcsRequestHeader = new EpcsRequestEpcsRequestHeader()
                     {
-                        Date = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                        Date = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
                         SourceOrganizationId = GetOrganization(rvmList[0].Context)
                     },
                     EpcsRequestBody = new EpcsRequestEpcsRequestBody()
@@ -356,15 +354,15 @@ namespace cyviRix.EPCS
                                                 }
 
                                                 AuditEntryEPCSGold(AuditEntryEPCSGold_Medication_XML(prescriber, rvm, "FailSend", null, "Rx Error"));
-                                                // eRxStatusUid is left unchanged here, and
-                                                // Successful is still set to true, so an errored
-                                                // order stays in its in-flight state and is queried
-                                                // again on later polls.
+                                                // The errored order leaves the in-flight states, so
+                                                // later polls do not query it again; the send error
+                                                // may then mark it failed.
+                                                rvm.eRxStatusUid = SystemGuid.eRxEPCSGold5ErrorUid;
                                                 CreateSendErrorMessage(rvm, "EPCS Gold Rx Error");
                                                 rvm.StatusMessage = "EPCS Gold Rx Error";
                                                 rvm.eRxRequest.TransmissionInfo.ProcessStatus = rvm.StatusMessage;
                                                 rvm.eRxRequest.TransmissionInfo.SendResponse = null;
-                                                rvm.eRxRequest.TransmissionInfo.Successful = true;
+                                                rvm.eRxRequest.TransmissionInfo.Successful = false;
                                                 rvm.eRxRequest.SetChanged(true);
                                             }
                                             catch (Exception xx)

@@ -87,7 +87,7 @@ namespace cyviRix.EPCS
                     {
                         EpcsRequestHeader = new EpcsRequestEpcsRequestHeader()
                         {
-                            Date = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                            Date = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
                             SourceOrganizationId = GetOrganization(objContext),
                         },
 
@@ -96,12 +96,12 @@ namespace cyviRix.EPCS
                             Item = new EpcsRequestEpcsRequestBodyWsUpdatePrescriptionStatusRequest()
                             {
                                 SSMessage = @"[b64]"
-                                          + Convert.ToBase64String(System.Text.Encoding.Default.GetBytes(messageXML)),
+                                          + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(messageXML)),
                             }
                         }
                     };
                     // The SSMessage value is the "[b64]" prefix followed by the message bytes in
-                    // the system default encoding, Base64 encoded.
+                    // UTF-8, Base64 encoded.
                     string serializedRequest = new XmlHelper<EpcsRequest>().Serialize(request);
 
                     string requestId = Guid.NewGuid().ToString();
@@ -350,9 +350,12 @@ namespace cyviRix.EPCS
             rvm.eRxStatusUid = SystemGuid.eRxSentFailureStatusUid;
             rvm.Status = RelVisitMedication.Statuss.Completed;
             rvm.StatusMessage = errorDescription;
-            rvm.eRxRequest.TransmissionInfo.SendResponse = errorDescription;
-            rvm.eRxRequest.TransmissionInfo.ProcessStatus = errorDescription;
-            rvm.eRxRequest.SetChanged(true);
+            if (rvm.eRxRequest != null)
+            {
+                rvm.eRxRequest.TransmissionInfo.SendResponse = errorDescription;
+                rvm.eRxRequest.TransmissionInfo.ProcessStatus = errorDescription;
+                rvm.eRxRequest.SetChanged(true);
+            }
 
             // The transmission failure and Error message are written only when a current server
             // context with a database exists; the prescription fields above are changed either

@@ -82,14 +82,13 @@ namespace cyviRix.EPCS
             }
         }
         /// <summary>
-        /// Returns a data URL that, when opened, posts the signing form by itself. Encoding.Default
-        /// is the machine's ANSI code page, so characters outside that page do not survive the
-        /// round trip.
+        /// Returns a data URL that, when opened, posts the signing form by itself. The page is
+        /// encoded as UTF-8.
         /// </summary>
         public static string GenerateBase64SigningUrl(EpcsUIResponse response)
         {
-            var urlBase64 = Convert.ToBase64String(Encoding.Default.GetBytes(GeneratePostHTML(response)));
-            return "data:text/html;base64," + urlBase64;
+            var urlBase64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(GeneratePostHTML(response)));
+            return "data:text/html;charset=utf-8;base64," + urlBase64;
         }
         public static string GeneratePostHTML(EpcsUIResponse response)
         {

@@ -317,9 +317,9 @@ namespace cyviRix.EPCS
                     jobSchedule3.JobRepeatInterval = "10";
                     oc2.SaveChanges();
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    throw new Exception(ex.Message);
+                    throw;
                 }
             }
 

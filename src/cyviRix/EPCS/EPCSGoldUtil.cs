@@ -168,10 +168,8 @@ namespace cyviRix.EPCS
 		{
 			List<string> npiList = new List<string>();
 			ProviderEPCS pe = new ProviderEPCSFactory(oc).FindObject(providerUid);
-			if (pe != null)
+			if (!string.IsNullOrEmpty(pe?.DigitalSignatureXML))
 			{
-				// XDocument.Parse throws when a ProviderEPCS record exists but DigitalSignatureXML
-				// is null or empty.
 				foreach (XElement xele in XDocument.Parse(pe.DigitalSignatureXML).XPathSelectElements("/EnableEPCSSignature/EPCSGold/NPIList/NPI"))
 				{
 					string npi = xele.Attribute("value")?.Value;
@@ -259,7 +257,7 @@ namespace cyviRix.EPCS
 			foreach (Guid pUID in providerUIDs)
 			{
 				ProviderEPCS pe = new ProviderEPCSFactory(oc).FindObject(pUID);
-				XDocument xDoc = pe != null ? XDocument.Parse(pe.DigitalSignatureXML) : null;
+				XDocument xDoc = pe != null ? XDocument.Parse(string.IsNullOrEmpty(pe.DigitalSignatureXML) ? "<EnableEPCSSignature/>" : pe.DigitalSignatureXML) : null;
 				// Both flags are read from the stored record before the XML is changed, so the
 				// switch below compares the old state with the new response.
 				bool wasEPCSGold = IsProviderEPCSGold(pe, response.Npi);
