@@ -40,8 +40,7 @@ namespace cyviRix.EPCS
                     );
 
                 // Forward the audit message to the Net/Audit Service over the proxy.
-                string messageReturn;
-                messageReturn = _corepointClientUtil.SendSyncCorepointMessage(
+                string messageReturn = _corepointClientUtil.SendSyncCorepointMessage(
                     _serverContext,
                     "eRxAuditRecord",
                     netAuditRequest.ToString()

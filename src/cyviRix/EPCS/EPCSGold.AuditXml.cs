@@ -47,20 +47,20 @@ namespace cyviRix.EPCS
 			// it with the current culture's short date and time.
 			DateTime requestDT = DateTime.UtcNow;
 
-			XDocument eRxaAuditData = XDocument.Parse("<EPCS/>");
+			XDocument auditData = XDocument.Parse("<EPCS/>");
 
 			// Details and TransmitStatus appear only when non-empty, so their presence varies
 			// between entries.
 			if (!String.IsNullOrEmpty(details))
-				eRxaAuditData.Root.Add(new XElement("Details", details));
+				auditData.Root.Add(new XElement("Details", details));
 
 			if (!String.IsNullOrEmpty(transmissionStatus))
-				eRxaAuditData.Root.Add(new XElement("TransmitStatus", transmissionStatus));
+				auditData.Root.Add(new XElement("TransmitStatus", transmissionStatus));
 
-			eRxaAuditData.Root.Add(new XElement("PinType", "dfg"));
+			auditData.Root.Add(new XElement("PinType", "dfg"));
 
 			// The authentication user name is the email passed in, not a stored value.
-			eRxaAuditData.Root.Add(new XElement("Provider",
+			auditData.Root.Add(new XElement("Provider",
 				new XElement("ProviderUid", providerDirectory.ProviderUid.ToString()),
 				new XElement("LastName", providerDirectory.LastName),
 				new XElement("FirstName", providerDirectory.FirstName),
@@ -74,14 +74,14 @@ namespace cyviRix.EPCS
 			// the user. Null children such as UserPRMUid are dropped by LINQ to XML, so the
 			// element is simply absent when no user was found.
 			if(firstVouch)
-				eRxaAuditData.Root.Add(new XElement("FirstVouch",
+				auditData.Root.Add(new XElement("FirstVouch",
 					user == null ? null : new XElement("UserPRMUid", user.PersonUid.ToString()),
 					new XElement("LastName", user == null ? "" : user.Person.LastName),
 					new XElement("FirstName", user == null ? "" : user.Person.FirstName)
 					)
 				);
 			else
-				eRxaAuditData.Root.Add(new XElement("Vouch",
+				auditData.Root.Add(new XElement("Vouch",
 					user == null ? null : new XElement("UserPRMUid", user.PersonUid.ToString()),
 					new XElement("LastName", user == null ? "" : user.Person.LastName),
 					new XElement("FirstName", user == null ? "" : user.Person.FirstName),
@@ -94,9 +94,9 @@ namespace cyviRix.EPCS
 			// Workstation is the logged-on machine only for vouch subtypes; otherwise it is the
 			// fixed "EPCSGold". ProviderUid is left out for a first vouch or when the user has no
 			// provider record.
-			XDocument outp = XDocument.Parse("<results/>");
+			XDocument results = XDocument.Parse("<results/>");
 			// This must match the structure that eRxA expects in order to pass the integrity check
-			outp.Root.Add(new XElement("eRxAudit",
+			results.Root.Add(new XElement("eRxAudit",
 				new XElement("AuditType", AuditType),
 				new XElement("AuditSubType", auditSubType),
 				new XElement("UserName", _loggedOnUserName),
@@ -109,11 +109,11 @@ namespace cyviRix.EPCS
 				new XElement("CustomerNumber", _customerNumber),
 				new XElement("SigningInstance", providerDirectory.ProviderDirectoryUid.ToString()),
 				new XElement("ReportedDateTime", requestDT.ToShortDateString() + " " + requestDT.ToShortTimeString()),
-				new XElement("AuditData", eRxaAuditData.ToString())
+				new XElement("AuditData", auditData.ToString())
 				)
 			);
 
-			return outp;
+			return results;
 		}
 
 		/// <summary>
@@ -134,19 +134,19 @@ namespace cyviRix.EPCS
 			// Captured once as UTC; formatted with the current culture's short patterns below.
 			DateTime requestDT = DateTime.UtcNow;
 
-			XDocument eRxaAuditData = XDocument.Parse("<EPCS/>");
+			XDocument auditData = XDocument.Parse("<EPCS/>");
 
 			// Details and TransmitStatus appear only when non-empty.
 			if (!String.IsNullOrEmpty(details))
-				eRxaAuditData.Root.Add(new XElement("Details", details));
+				auditData.Root.Add(new XElement("Details", details));
 
 			if (!String.IsNullOrEmpty(transmissionStatus))
-				eRxaAuditData.Root.Add(new XElement("TransmitStatus", transmissionStatus));
+				auditData.Root.Add(new XElement("TransmitStatus", transmissionStatus));
 
-			eRxaAuditData.Root.Add(new XElement("PinType", "dfg"));
+			auditData.Root.Add(new XElement("PinType", "dfg"));
 
 			// The authentication user name here comes from the provider's EPCS record.
-			eRxaAuditData.Root.Add(new XElement("Provider",
+			auditData.Root.Add(new XElement("Provider",
 				new XElement("ProviderUid", pd.ProviderUid.ToString()),
 				new XElement("LastName", pd.LastName),
 				new XElement("FirstName", pd.FirstName),
@@ -165,7 +165,7 @@ namespace cyviRix.EPCS
 				XDocument messageData = XDocument.Parse(rvm?.eRxRequest?.MedicationDataValue);
 
 				// Digest, Signature and PublicKey are always written empty in this entry.
-				eRxaAuditData.Root.Add(new XElement("Medication",
+				auditData.Root.Add(new XElement("Medication",
 					new XElement("RelVisitMedicationUid", rvm.RelVisitMedicationUid.ToString()),
 					new XElement("eRxRefillAccept", rvm.eRxRefillAccept ? "1" : "0"),
 					new XElement("ControlledScheduleTag", rvm.MedicationSIG.ControlledScheduleTag),
@@ -209,7 +209,7 @@ namespace cyviRix.EPCS
 				// Without message data, every field comes from the live records. Zip codes have
 				// their dashes removed, so 12345-6789 becomes 123456789. Address and
 				// Patient.Person must be non-null here.
-				eRxaAuditData.Root.Add(new XElement("Medication", 
+				auditData.Root.Add(new XElement("Medication", 
 					new XElement("RelVisitMedicationUid", rvm.RelVisitMedicationUid.ToString()),
 					new XElement("eRxRefillAccept", rvm.eRxRefillAccept ? "1" : "0"),
 					new XElement("ControlledScheduleTag", rvm.MedicationSIG.ControlledScheduleTag),
@@ -252,9 +252,9 @@ namespace cyviRix.EPCS
 
 			// The user is dereferenced directly, so callers must pass a non-null user. Unlike the
 			// enable path, no lookup is done.
-			XDocument outp = XDocument.Parse("<results/>");
+			XDocument results = XDocument.Parse("<results/>");
 			// This must match the structure that eRxA expects in order to pass the integrity check
-			outp.Root.Add(new XElement("eRxAudit",
+			results.Root.Add(new XElement("eRxAudit",
 				new XElement("AuditType", "Medication"),
 				new XElement("AuditSubType", auditSubType),
 				new XElement("UserName", _loggedOnUserName),
@@ -271,11 +271,11 @@ namespace cyviRix.EPCS
 				new XElement("CustomerNumber", _customerNumber),
 				new XElement("SigningInstance", transUid),
 				new XElement("ReportedDateTime", requestDT.ToShortDateString() + " " + requestDT.ToShortTimeString()),
-				new XElement("AuditData", eRxaAuditData.ToString())
+				new XElement("AuditData", auditData.ToString())
 				)
 			);
 
-			return outp;
+			return results;
 		}
 		#endregion
 	}

@@ -147,13 +147,13 @@ namespace cyviRix.EPCS
                     {
                         // A cached row counts only if it was modified after midnight three days
                         // back. Run on the 10th at 15:00, the cutoff is the 7th at 00:00.
-                        ScheduleEPCS sf = scheduleEPCSList.Where(x =>
+                        ScheduleEPCS cachedSchedule = scheduleEPCSList.Where(x =>
                             x.medid == rvm.MedicationSIG.FDB_MEDID
                             && x.PrescriberStateCode == eProviderDictionary[rvm.MedicationSIG.ProviderUid].Address.State
                             && x.PharmacyID == rvm.MedicationSIG.Pharmacy.MasterPharmacy.PharmacyID
                             && x.LastModifiedDate > DateTime.Now.AddDays(-3).Date
                         ).FirstOrDefault();
-                        if (sf != null)
+                        if (cachedSchedule != null)
                         {
                             cacheRelVisitMedications.Add(rvm);
                         }
@@ -165,7 +165,7 @@ namespace cyviRix.EPCS
                         {
                             forceNdcNotFound = true;
                         }
-                        if (!forceNdcNotFound && sf != null && sf.Schedule > 0)
+                        if (!forceNdcNotFound && cachedSchedule != null && cachedSchedule.Schedule > 0)
                         {
                             forceNdcNotFound = true;
                         }
@@ -199,9 +199,9 @@ namespace cyviRix.EPCS
                                 // This builds a GUID whose trailing digits are the FDB_MNID. For
                                 // example, 1234 gives 00000000-0000-0000-0000-000000001234. A
                                 // value with more than 12 digits cannot fit in the last group.
-                                string reversedDrugNameId = Convert.ToUInt32(Math.Abs(rvm.MedicationSIG.FDB_MNID)).ToString();
+                                string drugNameId = Convert.ToUInt32(Math.Abs(rvm.MedicationSIG.FDB_MNID)).ToString();
                                 string drugNameGuid = Guid.Empty.ToString();
-                                Guid drugNameUid = new Guid(drugNameGuid.Substring(0, drugNameGuid.Length - reversedDrugNameId.Length) + reversedDrugNameId);
+                                Guid drugNameUid = new Guid(drugNameGuid.Substring(0, drugNameGuid.Length - drugNameId.Length) + drugNameId);
                                 if (!drugNameUids.Contains(drugNameUid))
                                 {
                                     drugNameUids.Add(drugNameUid);
@@ -290,25 +290,25 @@ namespace cyviRix.EPCS
                                     switch (checkResult.Schedule)
                                     {
                                         case "0":
-                                            sch = (short)0;
+                                            sch = 0;
                                             break;
                                         case "1":
-                                            sch = (short)1;
+                                            sch = 1;
                                             break;
                                         case "2":
-                                            sch = (short)2;
+                                            sch = 2;
                                             break;
                                         case "3":
-                                            sch = (short)3;
+                                            sch = 3;
                                             break;
                                         case "4":
-                                            sch = (short)4;
+                                            sch = 4;
                                             break;
                                         case "5":
-                                            sch = (short)5;
+                                            sch = 5;
                                             break;
                                         case "6":
-                                            sch = (short)6;
+                                            sch = 6;
                                             break;
                                         default:
                                             break;

@@ -159,11 +159,11 @@ namespace cyviRix.EPCS
 
                 // The cast assumes the body item is an invite response. Any other item type throws
                 // InvalidCastException, which the catch below audits as FailInvite and rewraps.
-                EpcsResponseEpcsResponseBodyWsInvitePrescriberResponse psr = (EpcsResponseEpcsResponseBodyWsInvitePrescriberResponse)XElementObjectSerializer.FromXmlString<EpcsResponse>(XUtil.GetElementValue<string>(xResponse, "/response/contents")).EpcsResponseBody.Item;
+                EpcsResponseEpcsResponseBodyWsInvitePrescriberResponse inviteResponse = (EpcsResponseEpcsResponseBodyWsInvitePrescriberResponse)XElementObjectSerializer.FromXmlString<EpcsResponse>(XUtil.GetElementValue<string>(xResponse, "/response/contents")).EpcsResponseBody.Item;
 
                 // Any per-prescriber error aborts the whole invite before SetProviderEPCS, so no
                 // provider state is written and only the failure is audited.
-                foreach (var item in psr.PrescriberStatusResponseList)
+                foreach (var item in inviteResponse.PrescriberStatusResponseList)
                 {
                     if (item.Error != null)
                         throw new EPCSGoldException(item.Error.ErrorCode + " - " + item.Error.ErrorText);
@@ -171,13 +171,13 @@ namespace cyviRix.EPCS
 
                 // Provider state is saved before the success audit, so an exception while saving
                 // is audited as FailInvite, not Invite.
-                SetProviderEPCS(providerDirectory.Context, psr, email);
+                SetProviderEPCS(providerDirectory.Context, inviteResponse, email);
 
                 AuditEntryEPCSGold(AuditEntryEPCSGold_EnableEPCS_XML(user.Context, user, providerDirectory, email, "Invite"));
 
                 // Only the first entry's status is reported, even when the list holds several
                 // entries.
-                return "Invite Status: " + psr.PrescriberStatusResponseList[0].Status.ToString();
+                return "Invite Status: " + inviteResponse.PrescriberStatusResponseList[0].Status.ToString();
             }
             catch(Exception exc)
             {
@@ -271,12 +271,12 @@ namespace cyviRix.EPCS
                 if (XUtil.GetElementValue<string>(xResponse, "/response/status") != "success")
                     throw new EPCSGoldException(XUtil.GetElementValue<string>(xResponse, "/response/error"));
 
-                EpcsResponseEpcsResponseBodyWsAddInactiveGrantResponse psr = (EpcsResponseEpcsResponseBodyWsAddInactiveGrantResponse)XElementObjectSerializer.FromXmlString<EpcsResponse>(XUtil.GetElementValue<string>(xResponse, "/response/contents")).EpcsResponseBody.Item;
+                EpcsResponseEpcsResponseBodyWsAddInactiveGrantResponse grantResponse = (EpcsResponseEpcsResponseBodyWsAddInactiveGrantResponse)XElementObjectSerializer.FromXmlString<EpcsResponse>(XUtil.GetElementValue<string>(xResponse, "/response/contents")).EpcsResponseBody.Item;
 
                 // The loop exits on its first iteration because it throws, so only the first error
                 // is reported.
-                if (psr.ErrorList != null && psr.ErrorList.Count() > 0)
-                    foreach (var item in psr.ErrorList)
+                if (grantResponse.ErrorList != null && grantResponse.ErrorList.Count() > 0)
+                    foreach (var item in grantResponse.ErrorList)
                         throw new EPCSGoldException(item.ErrorCode + " - " + item.ErrorText);
 
                 // Success returns an empty string, and no success audit is written here; only

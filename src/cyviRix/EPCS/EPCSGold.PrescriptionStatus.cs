@@ -44,7 +44,7 @@ namespace cyviRix.EPCS
                         rvm.eRxStatusUid == SystemGuid.eRxEPCSGold3QueuedUid ||
                         rvm.eRxStatusUid == SystemGuid.eRxEPCSGold4TransmittedUid)
                     {
-                        var to = (TransmissionOutbound)null;
+                        TransmissionOutbound to = null;
 
                         if ((to == null) &&
                             (rvm.eRxRequest != null) &&
@@ -171,7 +171,7 @@ namespace cyviRix.EPCS
                         // The prescriber is looked up once per order and reused for every audit
                         // entry below. A null MedicationSIG throws here and aborts the whole batch
                         // through the outer catch.
-                        var prescriber = (UserPRM)(new UserPRMFactory(rvm.Context)).FindObject(rvm.MedicationSIG.ProviderUid);
+                        var prescriber = new UserPRMFactory(rvm.Context).FindObject(rvm.MedicationSIG.ProviderUid);
 
                         if ((orderInfo.PrescriptionStatusDetailList != null) && (orderInfo.PrescriptionStatusDetailList.Count() > 0))
                         {

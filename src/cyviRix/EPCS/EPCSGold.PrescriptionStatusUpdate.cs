@@ -243,8 +243,8 @@ namespace cyviRix.EPCS
                     {
                         // A fresh client is built from the database context, since this method is
                         // static and has no instance state.
-                        EPCSGold soclient = new cyviRix.EPCS.EPCSGold(new PRMServerContext(string.Empty, dbContext.Port, dbContext.Server, dbContext.Database, false), new cyviRix.FrameworkBO.Util.CorepointDirectClientUtil(), GetCustomerNumber(ib.Context), "JobTask", dbContext.Server, Environment.MachineName);
-                        soclient.AuditEntryEPCSGold(soclient.AuditEntryEPCSGold_Medication_XML(user, rvm, "Queued"));
+                        EPCSGold epcsGold = new cyviRix.EPCS.EPCSGold(new PRMServerContext(string.Empty, dbContext.Port, dbContext.Server, dbContext.Database, false), new cyviRix.FrameworkBO.Util.CorepointDirectClientUtil(), GetCustomerNumber(ib.Context), "JobTask", dbContext.Server, Environment.MachineName);
+                        epcsGold.AuditEntryEPCSGold(epcsGold.AuditEntryEPCSGold_Medication_XML(user, rvm, "Queued"));
                     }
                 }
             }
@@ -276,7 +276,7 @@ namespace cyviRix.EPCS
             // Only a null control XML is checked here; an empty string would make the parse throw.
             if (transmissionOutbound.TransmissionControlXML == null) { return; }
             XDocument doc = XDocument.Parse(transmissionOutbound.TransmissionControlXML);
-            string soso = "";
+            string pharmacyID = "";
             Guid messageType = Guid.Empty;
             switch (transmissionOutbound.TransmissionType)
             {
@@ -288,7 +288,7 @@ namespace cyviRix.EPCS
                         rvm = new RelVisitMedicationFactory(transmissionOutbound.Context).FindObject(Guid.Parse(doc.XPathSelectElement("/NewRx/RelVisitMedicationUid").Value));
                         if (rvm != null)
                         {
-                            soso = rvm.Pharmacy?.MasterPharmacy?.PharmacyID;
+                            pharmacyID = rvm.Pharmacy?.MasterPharmacy?.PharmacyID;
                             messageType = SystemGuid.eRxMessageType_new_rx;
                         }
                     }
@@ -305,7 +305,7 @@ namespace cyviRix.EPCS
                         MessageRxRefillData.RxRefillItem rxRefillItem = _prescribeService.GetRxRefillItem(transmissionOutbound);
                         if (rvm != null && rxRefillRequest != null)
                         {
-                            soso = rvm.Pharmacy?.MasterPharmacy?.PharmacyID;
+                            pharmacyID = rvm.Pharmacy?.MasterPharmacy?.PharmacyID;
                             // Refill and change responses also use the new_rx message type, which
                             // selects the transmission configuration below.
                             messageType = SystemGuid.eRxMessageType_new_rx;
@@ -327,7 +327,7 @@ namespace cyviRix.EPCS
                         MessageChangeRxData.ChangeRxItem changeRxItem = _prescribeService.GetChangeRxItem(transmissionOutbound);
                         if (rvm != null && electronicRxChangeRequest != null)
                         {
-                            soso = rvm.Pharmacy?.MasterPharmacy?.PharmacyID;
+                            pharmacyID = rvm.Pharmacy?.MasterPharmacy?.PharmacyID;
                             messageType = SystemGuid.eRxMessageType_new_rx;
 
                             // 更新 WPF log
@@ -343,7 +343,7 @@ namespace cyviRix.EPCS
             }
             // Nothing is changed unless a prescription, a pharmacy id and a message type were all
             // found.
-            if (rvm == null || string.IsNullOrEmpty(soso) || messageType == Guid.Empty)
+            if (rvm == null || string.IsNullOrEmpty(pharmacyID) || messageType == Guid.Empty)
             {
                 return;
             }
@@ -388,7 +388,7 @@ namespace cyviRix.EPCS
                             },
                             From = new QualifiedAddress()
                             {
-                                Value = soso,
+                                Value = pharmacyID,
                                 Qualifier = AddressTypeQualifier.SOSO,
                             },
                             MessageID = Guid.NewGuid().ToString("N"),

@@ -147,7 +147,7 @@ namespace cyviRix.EPCS
             if (ob.TransmissionType != "NEWRX" && ob.TransmissionType != "REFRES" && ob.TransmissionType != "CHGRES") { return null; }
             if (String.IsNullOrEmpty(ob.RawMessage)) { return null; }
             if (ob.Status != TransmissionOutbound.Statuss.COMPLETED) { return null; }
-            if (ob.EnqueuedTimestamp < DateTime.Now.AddDays((-7))) { return null; }
+            if (ob.EnqueuedTimestamp < DateTime.Now.AddDays(-7)) { return null; }
             return ob;
         }
 
@@ -217,7 +217,7 @@ namespace cyviRix.EPCS
             dq.AppendCondition("MedicationSIG.ProviderUid", DynamicQualifier.ComparisonType.Equals, pd.ProviderUid);
             // Medications are limited to those created in the last 7 days, matching the age limit
             // on the outbound transmission.
-            dq.AppendCondition("MedicationSIG.CreatedDateTime", DynamicQualifier.ComparisonType.GreaterThanOrEquals, DateTime.Now.AddDays((-7)));
+            dq.AppendCondition("MedicationSIG.CreatedDateTime", DynamicQualifier.ComparisonType.GreaterThanOrEquals, DateTime.Now.AddDays(-7));
 
             var fs = new FetchSpecification<RelVisitMedication>(user.Context);
             fs.Qualifier = dq.Qualifer;

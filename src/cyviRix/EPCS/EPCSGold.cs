@@ -217,12 +217,12 @@ namespace cyviRix.EPCS
                 }
 
                 string saPrefix = string.Empty;
-                Prm.BusinessObject.ListProductParameterFactory factory2 = new Prm.BusinessObject.ListProductParameterFactory(oc2);
+                Prm.BusinessObject.ListProductParameterFactory parameterFactory = new Prm.BusinessObject.ListProductParameterFactory(oc2);
                 // Scan the active license parameters and take the first account's SAP_ID, falling
                 // back to its AccountId. Stop at the first license that yields either value. If
                 // none does, the label is just the practice name, because Trim removes the leading
                 // space.
-                foreach (Prm.BusinessObject.ListProductParameter parameter in factory2.Find("ParameterName = {0} AND Inactive = {1}", "RegistrationCustomerLicense", false))
+                foreach (Prm.BusinessObject.ListProductParameter parameter in parameterFactory.Find("ParameterName = {0} AND Inactive = {1}", "RegistrationCustomerLicense", false))
                 {
                     XDocument doc = XDocument.Parse(parameter.XMLValue);
                     // The parenthesized XPath selects only the first Account in document order,
@@ -298,23 +298,23 @@ namespace cyviRix.EPCS
 
                     CaldeTro.EpcsResponse drFirstResponse = XElementObjectSerializer.FromXmlString<CaldeTro.EpcsResponse>(XUtil.GetElementValue<string>(d, "/response/contents"));
 
-                    CaldeTro.EpcsResponseEpcsResponseBodyWsSetUpOrganizationStatusResponse cab = (CaldeTro.EpcsResponseEpcsResponseBodyWsSetUpOrganizationStatusResponse)drFirstResponse.EpcsResponseBody.Item;
-                    if (cab.OrganizationResponse.Status != CaldeTro._EpcsResponseOrganizationResponseStatus.Success)
+                    CaldeTro.EpcsResponseEpcsResponseBodyWsSetUpOrganizationStatusResponse setUpOrganizationResponse = (CaldeTro.EpcsResponseEpcsResponseBodyWsSetUpOrganizationStatusResponse)drFirstResponse.EpcsResponseBody.Item;
+                    if (setUpOrganizationResponse.OrganizationResponse.Status != CaldeTro._EpcsResponseOrganizationResponseStatus.Success)
                     {
                         // Error code "302" is the one failure tolerated here: execution falls
                         // through to the job schedule update as if the organization had been set
                         // up. Any other non-success status throws.
-                        if (cab.OrganizationResponse?.Error?.ErrorCode != "302")
+                        if (setUpOrganizationResponse.OrganizationResponse?.Error?.ErrorCode != "302")
                         {
-                            throw new EPCSGoldException("Create organization returned failure: " + cab.OrganizationResponse?.Error?.ErrorCode + "-" + cab.OrganizationResponse?.Error?.ErrorText);
+                            throw new EPCSGoldException("Create organization returned failure: " + setUpOrganizationResponse.OrganizationResponse?.Error?.ErrorCode + "-" + setUpOrganizationResponse.OrganizationResponse?.Error?.ErrorText);
                         }
                     }
 
                     // After setup, the monitor job is switched to run every 10 minutes. This is
                     // saved in the same SaveChanges as the organization parameter.
-                    Prm.BusinessObject.JobSchedule jobSchedule3 = new Prm.BusinessObject.JobScheduleFactory(oc2).FindObject(Prm.BusinessObject.SystemGuid.JobScheduledERxMonitor);
-                    jobSchedule3.JobScheduleTimeBaseUid = Prm.BusinessObject.SystemGuid.JobTimeIntervalMinutes;
-                    jobSchedule3.JobRepeatInterval = "10";
+                    Prm.BusinessObject.JobSchedule jobSchedule = new Prm.BusinessObject.JobScheduleFactory(oc2).FindObject(Prm.BusinessObject.SystemGuid.JobScheduledERxMonitor);
+                    jobSchedule.JobScheduleTimeBaseUid = Prm.BusinessObject.SystemGuid.JobTimeIntervalMinutes;
+                    jobSchedule.JobRepeatInterval = "10";
                     oc2.SaveChanges();
                 }
                 catch (Exception)

@@ -124,10 +124,10 @@ namespace cyviRix.EPCS
 		{
 			using (ObjectContextUnloadType ct = new ObjectContextUnloadType(usr.Context, typeof(ProviderEPCS)))
 			{
-				ProviderEPCS useingPE = new ProviderEPCSFactory(usr.Context).FindFirst("ProviderUid = {0} ", usr.PersonUid);
+				ProviderEPCS userPE = new ProviderEPCSFactory(usr.Context).FindFirst("ProviderUid = {0} ", usr.PersonUid);
 				ProviderEPCS targetPE = new ProviderEPCSFactory(usr.Context).FindFirst("ProviderUid = {0} ", targetProviderUid);
 				// Revoking requires that both the acting user and the target are EPCS Gold.
-				return IsProviderEPCSGold(useingPE) && IsProviderEPCSGold(targetPE);
+				return IsProviderEPCSGold(userPE) && IsProviderEPCSGold(targetPE);
 			}
 		}
 

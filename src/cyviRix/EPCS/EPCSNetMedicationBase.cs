@@ -14,7 +14,7 @@ namespace cyviRix.EPCS
 {
     public abstract class EPCSNetMedicationBase : EPCSNet
     {
-        #region Claas Properties (and list property methods)
+        #region Class Properties (and list property methods)
 
         public class EPCSMedicationInfo
         {
@@ -171,7 +171,7 @@ namespace cyviRix.EPCS
             return true;
         }
 
-        #endregion Claas Properties (and list property methods)
+        #endregion Class Properties (and list property methods)
 
         #region Instance Variables
 

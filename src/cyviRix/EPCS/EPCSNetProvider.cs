@@ -198,7 +198,7 @@ namespace cyviRix.EPCS
             var providerEPCSFactory = new ProviderEPCSFactory(SignerProviderEPCSInfo.Context);
             // The record is the one GetProviderEPCS created for this provider; the cast fails if
             // the lookup returns something else.
-            var _providerEPCS = (ProviderEPCS)providerEPCSFactory.FindObject(SignerProviderEPCSInfo.ProviderUid); 
+            var _providerEPCS = providerEPCSFactory.FindObject(SignerProviderEPCSInfo.ProviderUid); 
             // Only sets the property; saving the record is left to the caller's context.
             _providerEPCS.DigitalSignatureXML = vouchAndProviderSignatures.ToString();
 
