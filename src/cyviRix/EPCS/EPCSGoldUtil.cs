@@ -219,7 +219,7 @@ namespace cyviRix.EPCS
 				}
 			}
 			// For this one organization, NPIs from all active directory entries are also added.
-			if (GetOrganization(oc) == "QATest_118422aac1654a2e8389e5b7e89636ea")
+			if (GetOrganization(oc) == "QATest_" + SystemGuid.ListIntegrationPartnerSurescriptseRxServiceUid.ToString("N"))
 			{
 				var pdList = new ProviderDirectoryFactory(oc).Find("Inactive = {0}", false);
 				pdList.Sort("NPI", SortDirection.Ascending);

@@ -80,44 +80,44 @@ namespace cyviRix.EPCS
         {
             // Shared prefix for every validation message; each check appends the specific missing
             // field.
-            string s = "Invalid request for signing enable EPCS";
+            string invalidRequest = "Invalid request for signing enable EPCS";
 
             // All four provider fields are part of the signed string, so an empty one would
             // produce a signature that omits that field.
             if (string.IsNullOrEmpty(pcs.FirstName))
-                throw new EPCSNetSignatureException(s + ".  Provider must have a First Name specified for the given SPI.");
+                throw new EPCSNetSignatureException(invalidRequest + ".  Provider must have a First Name specified for the given SPI.");
             if (string.IsNullOrEmpty(pcs.LastName))
-                throw new EPCSNetSignatureException(s + ".  Provider must have a Last Name specified for the given SPI.");
+                throw new EPCSNetSignatureException(invalidRequest + ".  Provider must have a Last Name specified for the given SPI.");
             if (string.IsNullOrEmpty(pcs.AuthenticationUserName))
-                throw new EPCSNetSignatureException(s + ".  Provider must have an Device Authentication User Name specified for the given SPI.");
+                throw new EPCSNetSignatureException(invalidRequest + ".  Provider must have an Device Authentication User Name specified for the given SPI.");
             if (string.IsNullOrEmpty(pcs.DEA))
-                throw new EPCSNetSignatureException(s + ".  Provider must have a DEA Number specified for the given SPI.");
+                throw new EPCSNetSignatureException(invalidRequest + ".  Provider must have a DEA Number specified for the given SPI.");
         }
 
         //Validate data for the requesting user
         private void ValidateData(UserPRM usr)
         {
-            string s = "Invalid request for signing enable EPCS";
+            string invalidRequest = "Invalid request for signing enable EPCS";
 
             // A signer vouching for themselves must also pass the product parameter check below;
             // other signers skip straight to the first-EPCS check.
             if (SignerUserPRM.PersonUid == _targetProviderEPCSInfo.ProviderUid)
             {
                 if (!IsFirstEPCS(usr.Context, _targetProviderEPCSInfo.ProviderUid))
-                    throw new EPCSNetSignatureException(s);
+                    throw new EPCSNetSignatureException(invalidRequest);
 
                 // The parameter is looked up by a fixed Uid; self-vouching is refused unless the
                 // parameter exists and its BoolValueNull is exactly true, so a null value also
                 // refuses.
-                ListProductParameter pp = new ListProductParameterFactory(usr.Context).FindObject(new object[] { "64FA9F11-D021-4B59-B7BC-12DB489DDB4D" });
-                if ((pp == null) || (pp.BoolValueNull != true))
-                    throw new EPCSNetSignatureException(s);
+                ListProductParameter parameter = new ListProductParameterFactory(usr.Context).FindObject(new object[] { "64FA9F11-D021-4B59-B7BC-12DB489DDB4D" });
+                if ((parameter == null) || (parameter.BoolValueNull != true))
+                    throw new EPCSNetSignatureException(invalidRequest);
             }
 
             // Rechecked at signing time because the provider's state may have changed since the
             // constructor ran.
             if (!IsFirstEPCS(usr.Context, _targetProviderEPCSInfo.ProviderUid))
-                throw new EPCSNetSignatureException(s);
+                throw new EPCSNetSignatureException(invalidRequest);
         }
 
         //  Assembles the data to be signed for EPCS granting
